@@ -28,7 +28,7 @@ namespace ShieldTactics
     public sealed class Plugin : BaseUnityPlugin
     {
         /// <summary>
-        /// Id is both the plugin GUID and the Harmony instance id, so UnpatchSelf removes only the
+        /// Id is both the plugin GUID and the Harmony instance id, so UnpatchAll(Id) removes only the
         /// patches made under it.
         /// </summary>
         internal const string Id = "Garravia.ShieldTactics";
@@ -148,7 +148,7 @@ namespace ShieldTactics
                 Logger.LogWarning("The separate ShieldBash mod is installed: Shield Tactics' own bash is off and ShieldBash handles it. Shield Tactics already includes the bash; you can remove ShieldBash.");
 
             harmony = new Harmony(Id);
-            // A patch that throws part way leaves the earlier ones applied; UnpatchSelf in the
+            // A patch that throws part way leaves the earlier ones applied; UnpatchAll(Id) in the
             // catch removes every patch made under Id.
             try
             {
@@ -157,7 +157,7 @@ namespace ShieldTactics
             }
             catch (Exception ex)
             {
-                harmony.UnpatchSelf();
+                harmony.UnpatchAll(Id);
                 Logger.LogError("Shield Tactics could not patch this game version; the mod is disabled. " + ex);
                 // Disables this component and returns early, so the bash pose component is never
                 // added when patching failed.
@@ -184,7 +184,7 @@ namespace ShieldTactics
                 Destroy(agent);
             foreach (var pose in FindObjectsByType<ClashPose>(FindObjectsSortMode.None))
                 Destroy(pose);
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(Id);
             foreach (var pose in FindObjectsByType<GuardPose>(FindObjectsSortMode.None))
                 Destroy(pose);
             // Only players whose network view this client owns are written, matching the

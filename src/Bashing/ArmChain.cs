@@ -138,7 +138,7 @@ namespace ShieldTactics.Bashing
         /// Calls a zero-argument instance method. Any exception, a missing method or a non-bool
         /// result all yield the fallback.
         /// </summary>
-        public static bool Bool(object target, string name, bool fallback)
+        public static bool Bool(object target, string name, bool fallback = false)
         {
             if (target == null) return fallback;
             try

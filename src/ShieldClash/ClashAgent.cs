@@ -12,7 +12,7 @@ using System;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using ShieldTactics.GuardCombat;
+
 using UnityEngine;
 
 namespace ShieldTactics.ShieldClash
@@ -94,7 +94,7 @@ namespace ShieldTactics.ShieldClash
 
         void Awake()
         {
-            character = GetComponent<Character>(); view = GuardCombat.GuardCombat.View(character);
+            character = GetComponent<Character>(); view = GuardCombat.View(character);
             // The pose component is added before the validity check, so it exists even on agents
             // that get disabled.
             if (!GetComponent<ClashPose>()) gameObject.AddComponent<ClashPose>();
@@ -177,7 +177,7 @@ namespace ShieldTactics.ShieldClash
             if (character is Player || !view.IsOwner() || !ClashModule.Enabled.Value || !Guid.TryParseExact(session, "N", out _)) return;
             GameObject instance = ZNetScene.instance ? ZNetScene.instance.FindInstance(playerId) : null;
             Player starter = instance ? instance.GetComponent<Player>() : null;
-            ZNetView sourceView = starter ? GuardCombat.GuardCombat.View(starter) : null;
+            ZNetView sourceView = starter ? GuardCombat.View(starter) : null;
             // The sender must own the starting player's ZDO, so a peer cannot start a session in
             // another player's name.
             if (!sourceView || !sourceView.IsValid() || sourceView.GetZDO().GetOwner() != sender) return;
@@ -224,7 +224,7 @@ namespace ShieldTactics.ShieldClash
         void RPC_Pulse(long sender, string session, Vector3 heading)
         {
             if (character is Player || !view.IsOwner() || !holder || !ClashDrive.ValidAxis(heading)) return;
-            ZNetView carrierView = GuardCombat.GuardCombat.View(holder);
+            ZNetView carrierView = GuardCombat.View(holder);
             // A heading is taken only from the peer that owns the holder's ZDO, and only when the
             // lease accepts the refresh for that session.
             if (carrierView && carrierView.IsValid() && carrierView.GetZDO().GetOwner() == sender && lease.Refresh(sender, session, Time.time)) requestedAxis = heading.normalized;
@@ -275,7 +275,7 @@ namespace ShieldTactics.ShieldClash
             Mark(ZDOID.None, ""); character.SetMoveDir(Vector3.zero);
             if (notify && oldHolder && !string.IsNullOrEmpty(oldToken))
             {
-                ZNetView holderView = GuardCombat.GuardCombat.View(oldHolder);
+                ZNetView holderView = GuardCombat.View(oldHolder);
                 // The end message goes only to the peer recorded in the lease.
                 if (holderView && holderView.IsValid()) holderView.InvokeRPC(oldPeer, "ST_ClashEnd", oldToken);
             }
@@ -298,7 +298,7 @@ namespace ShieldTactics.ShieldClash
             Player player = character as Player; if (player != null) return PlayerMotion(player, dt, out speed);
             // A held character with no holder quietly clears any leftover lease or ZDO token.
             if (!holder) { driving = false; if (lease.Token != null || view.GetZDO().GetString(ClashKeys.Token, "") != "") EndServer(false); return false; }
-            ZNetView holderView = GuardCombat.GuardCombat.View(holder);
+            ZNetView holderView = GuardCombat.View(holder);
             if (!lease.Live(Time.time) || !holderView || !holderView.IsValid() || holderView.GetZDO().GetOwner() != lease.Peer || !ClashModule.Ready(holder, false) || !ClashModule.Eligible(character, holder) ||
                 Mathf.Abs(character.transform.position.y - holder.transform.position.y) > 0.65f)
             { EndServer(true); return false; }
@@ -409,7 +409,7 @@ namespace ShieldTactics.ShieldClash
             // The block effect and camera shake are placed halfway between the player and the held
             // character, only for the local player.
             Vector3 point = player.GetCenterPoint() + axis * (distance * 0.5f);
-            GuardCombat.GuardCombat.LeftItem(player)?.m_shared?.m_blockEffect?.Create(point, Quaternion.LookRotation(axis), null, 1f);
+            GuardCombat.LeftItem(player)?.m_shared?.m_blockEffect?.Create(point, Quaternion.LookRotation(axis), null, 1f);
             if (GameCamera.instance) GameCamera.instance.AddShake(point, 12f, 0.12f, false);
         }
 
