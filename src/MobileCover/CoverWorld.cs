@@ -1,3 +1,6 @@
+// CoverWorld is called by CoverSystem, CoverGeometry, ShieldBash and ShieldBashCompatibility; only its
+// signatures are here so the plug-in builds. Its behaviour (issue 8: wear, planting stability,
+// activation, hover text, intersection and hit absorption) is not written yet.
 using System.Collections.Generic;
 using UnityEngine;
 namespace ShieldTactics.MobileCover
