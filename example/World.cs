@@ -89,7 +89,7 @@ namespace ShieldTactics.Example
                 if (id != HumanBodyBones.LastBone) animator.Bones[id] = t;
                 return t;
             }
-            Transform hips = Bone(HumanBodyBones.Hips, "Hips", visual.transform, new Vector3(0f, 1f, 0f));
+            Transform hips = Bone(HumanBodyBones.Hips, "Hips", Bone(HumanBodyBones.LastBone, "Armature", visual.transform, Vector3.zero), new Vector3(0f, 1f, 0f));
             Transform spine = Bone(HumanBodyBones.Spine, "Spine", hips, new Vector3(0f, 0.1f, 0f));
             Transform chest = Bone(HumanBodyBones.Chest, "Spine1", spine, new Vector3(0f, 0.15f, 0f));
             Transform upper = Bone(HumanBodyBones.UpperChest, "Spine2", chest, new Vector3(0f, 0.15f, 0f));

@@ -14,7 +14,7 @@ namespace ShieldTactics.Tests
     {
         static int PatchedByUs() => Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.Id));
 
-        static string FreshWorld()
+        internal static string FreshWorld()
         {
             Frames.Clear();
             Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "st-tests-" + Path.GetRandomFileName());

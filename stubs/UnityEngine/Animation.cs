@@ -110,10 +110,11 @@ namespace UnityEngine
         {
             for (Transform t = transform; t != null; t = t.parent)
                 foreach (Component c in t.gameObject.GetComponents<Component>())
-                {
-                    MethodInfo m = c.GetType().GetMethod(function, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-                    if (m != null) { m.Invoke(c, null); return; }
-                }
+                    for (Type type = c.GetType(); type != null; type = type.BaseType)
+                    {
+                        MethodInfo m = type.GetMethod(function, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                        if (m != null) { m.Invoke(c, null); return; }
+                    }
         }
 
         internal static void AdvanceAll(float dt)
