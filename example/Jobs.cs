@@ -78,7 +78,105 @@ namespace ShieldTactics.Example
         static bool Flag(Humanoid h) => GuardCombat.View(h).GetZDO().GetBool(GuardCombat.GuardHash);
         static Vector3 Hand(Humanoid h) => h.GetComponent<VisEquipment>().m_rightHand.position;
 
-        public static int Cover() { Console.WriteLine("cover: not yet"); return 0; }
+        /// <summary>Job 3: plant a tower shield with block + E, let it take hits until it falls, pick it up, plant it again, and try the mistakes.</summary>
+        public static int Cover()
+        {
+            World.LoadPlugin();
+            Player player = World.Spawn<Player>("Viking", Vector3.zero, Vector3.forward, 0, "ShieldWoodTower");
+            Player.m_localPlayer = player;
+            Console.WriteLine("-- Block + E with a tower shield on flat ground:");
+            MobileCover.CoverWorld cover = Plant(player);
+            if (!cover) return 1;
+            Console.WriteLine("   hover: " + cover.GetComponent<ItemDrop>().GetHoverText().Replace("\n", " | "));
+            Console.WriteLine("-- A creature swings a sword at the player from beyond the cover:");
+            Humanoid greyling = World.Spawn<Humanoid>("Greyling", new Vector3(0f, 0f, 2.3f), Vector3.back, 0, "SwordIron");
+            World.Seconds(1.2f);
+            UnityEngine.Object.Destroy(greyling.gameObject);
+            Console.WriteLine($"   player health {player.GetHealth()}; {CoverState(cover)}");
+            Console.WriteLine("-- An arrow from beyond at the player standing right behind the cover:");
+            player.transform.position = new Vector3(0f, 0f, 0.72f);
+            var arrow = new GameObject("Arrow");
+            arrow.transform.position = new Vector3(0f, 1.1f, 8f);
+            Projectile projectile = arrow.AddComponent<Projectile>();
+            projectile.m_damage = new DamageTypes { m_pierce = 12f };
+            projectile.Setup(null, new Vector3(0f, 0f, -40f));
+            World.Seconds(0.5f);
+            Console.WriteLine($"   player health {player.GetHealth()}; {CoverState(cover)}");
+            player.transform.position = Vector3.zero;
+            Console.WriteLine("-- Fire blasts beyond the cover until it falls, then one more:");
+            for (int i = 0; i < 8 && cover.Standing; i++) Blast(new Vector3(0f, 0.9f, 2.5f));
+            Console.WriteLine($"   player health {player.GetHealth()}; {CoverState(cover)}");
+            Blast(new Vector3(0f, 0.9f, 2.5f));
+            Console.WriteLine($"   after it fell: player health {player.GetHealth()}");
+            Console.WriteLine("-- E on the cover (not blocking) picks it up; block + E plants it again:");
+            Input.ReleaseAll();
+            player.SetLookDir(new Vector3(0f, -0.6f, 1f).normalized);
+            World.Tap(KeyCode.E);
+            ItemDrop.ItemData shield = player.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == "ShieldWoodTower");
+            Console.WriteLine($"   covers left {MobileCover.CoverWorld.Instances.Count}; shield back in inventory {shield != null}, durability {shield?.m_durability}");
+            player.EquipItem(shield);
+            player.SetLookDir(Vector3.forward);
+            World.Seconds(1f);
+            Plant(player);
+            Console.WriteLine("-- 9 s after the last hit it has partly recovered (wear record on the item):");
+            World.Seconds(7.5f);
+            Plant(player);
+            UnityEngine.Object.Destroy(player.gameObject);
+            Console.WriteLine("-- Mistakes:");
+            Mistake("round shield", Vector3.zero, "ShieldWood");
+            Mistake("no ground ahead (at the edge of the world)", new Vector3(0f, 0f, 99.5f), "ShieldWoodTower");
+            var ramp = new GameObject("Ramp") { layer = LayerMask.NameToLayer("terrain") };
+            ramp.transform.position = new Vector3(10f, 0f, 1.2f);
+            ramp.transform.rotation = Quaternion.Euler(-35f, 0f, 0f);
+            ramp.AddComponent<BoxCollider>().size = new Vector3(3f, 0.2f, 3f);
+            Mistake("a 35 degree slope ahead", new Vector3(10f, 0f, 0f), "ShieldWoodTower");
+            Mistake("a broken shield", new Vector3(20f, 0f, 0f), "ShieldWoodTower", broken: true);
+            return 0;
+        }
+
+        static MobileCover.CoverWorld Plant(Player player)
+        {
+            int before = MobileCover.CoverWorld.Instances.Count;
+            Input.Press(KeyCode.Mouse1);
+            World.Step(3);
+            World.Tap(KeyCode.E);
+            World.Step(30);
+            Input.Release(KeyCode.Mouse1);
+            if (MobileCover.CoverWorld.Instances.Count == before) { Console.WriteLine("   nothing planted"); return null; }
+            MobileCover.CoverWorld cover = MobileCover.CoverWorld.Instances[^1];
+            Console.WriteLine($"   planted at {cover.transform.position}; left hand empty {player.GetLeftItem() == null}; {CoverState(cover)}");
+            return cover;
+        }
+
+        static string CoverState(MobileCover.CoverWorld cover)
+        {
+            ZDO zdo = cover.GetComponent<ZNetView>().GetZDO();
+            int state = zdo.GetInt(MobileCover.CoverKeys.State);
+            return $"cover {(state == MobileCover.CoverRules.Standing ? "Standing" : state == MobileCover.CoverRules.Fallen ? "Fallen" : state.ToString())}, stability {zdo.GetFloat(MobileCover.CoverKeys.Stability):0.#}/{zdo.GetFloat(MobileCover.CoverKeys.Capacity):0.#}, shield durability {cover.GetComponent<ItemDrop>().m_itemData.m_durability:0.#}";
+        }
+
+        static void Blast(Vector3 at)
+        {
+            var blast = new GameObject("Blast");
+            blast.transform.position = at;
+            Aoe aoe = blast.AddComponent<Aoe>();
+            aoe.m_radius = 3f;
+            aoe.m_damage = new DamageTypes { m_fire = 30f };
+            World.Step(2);
+            UnityEngine.Object.Destroy(blast);
+        }
+
+        static void Mistake(string what, Vector3 at, string shield, bool broken = false)
+        {
+            Player player = World.Spawn<Player>("Viking", at, Vector3.forward, 0, shield);
+            Player.m_localPlayer = player;
+            if (broken) player.GetLeftItem().m_durability = 0f;
+            int shown = MessageHud.instance.Shown.Count;
+            Console.WriteLine("   " + what + ":");
+            Plant(player);
+            if (MessageHud.instance.Shown.Count == shown) Console.WriteLine("   no message (E stays the use key)");
+            UnityEngine.Object.Destroy(player.gameObject);
+        }
         public static int BashJob() { Console.WriteLine("bash: not yet"); return 0; }
         public static int Clash() { Console.WriteLine("clash: not yet"); return 0; }
         public static int Compat() { Console.WriteLine("compat: not yet"); return 0; }

@@ -16,7 +16,11 @@ namespace ShieldTactics.Example
             var box = ground.AddComponent<BoxCollider>();
             box.size = new Vector3(200f, 1f, 200f); box.center = new Vector3(0f, -0.5f, 0f);
             var db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
-            db.m_items.Add(Item("ShieldWoodTower", ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.Blocking, 30f, new Vector3(1f, 1.6f, 0.15f)));
+            // The tower shield's model spans the outline that its cover profile describes.
+            MobileCover.CoverProfiles.Get("ShieldWoodTower").Build(out Vector3[] outline, out _);
+            var model = new Bounds(outline[0], Vector3.zero);
+            foreach (Vector3 point in outline) model.Encapsulate(point);
+            db.m_items.Add(Item("ShieldWoodTower", ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.Blocking, 30f, model.size, center: model.center));
             db.m_items.Add(Item("ShieldWood", ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.Blocking, 15f, new Vector3(0.8f, 0.8f, 0.1f)));
             db.m_items.Add(Item("SpearFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Spears, 0f, new Vector3(0.05f, 0.05f, 1.8f), "spear_poke", pierce: 20f));
             db.m_items.Add(Item("SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, 0f, new Vector3(0.05f, 0.05f, 1f), "swing_longsword", slash: 20f));
@@ -25,13 +29,13 @@ namespace ShieldTactics.Example
 
         public static Plugin LoadPlugin() => Chainloader.Load<Plugin>(new GameObject("BepInEx_Manager"));
 
-        static GameObject Item(string name, ItemDrop.ItemData.ItemType type, Skills.SkillType skill, float block, Vector3 size, string animation = "", float pierce = 0f, float slash = 0f)
+        static GameObject Item(string name, ItemDrop.ItemData.ItemType type, Skills.SkillType skill, float block, Vector3 size, string animation = "", float pierce = 0f, float slash = 0f, Vector3 center = default)
         {
             var go = new GameObject(name) { layer = LayerMask.NameToLayer("item") };
             go.SetActive(false);
             go.AddComponent<ZNetView>();
-            go.AddComponent<BoxCollider>().size = size;
-            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name, bounds = new Bounds(Vector3.zero, size) };
+            var collider = go.AddComponent<BoxCollider>(); collider.size = size; collider.center = center;
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name, bounds = new Bounds(center, size) };
             go.AddComponent<MeshRenderer>();
             var drop = go.AddComponent<ItemDrop>();
             var shared = drop.m_itemData.m_shared;

@@ -136,3 +136,11 @@ public static class StringExtensionMethods
         }
     }
 }
+
+/// <summary>The network session; its clock is the world time, which runs with the game's time.</summary>
+public class ZNet
+{
+    private static readonly DateTime Start = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+    public static ZNet instance { get; } = new ZNet();
+    public DateTime GetTime() => Start.AddSeconds(Time.time);
+}
