@@ -177,7 +177,106 @@ namespace ShieldTactics.Example
             if (MessageHud.instance.Shown.Count == shown) Console.WriteLine("   no message (E stays the use key)");
             UnityEngine.Object.Destroy(player.gameObject);
         }
-        public static int BashJob() { Console.WriteLine("bash: not yet"); return 0; }
+        /// <summary>Job 5: block with a round shield and press BashKey with creatures around; then the cooldown, the cap, cover, the mistakes and a remote player's bash.</summary>
+        public static int BashJob()
+        {
+            World.LoadPlugin();
+            Player player = World.Spawn<Player>("Viking", Vector3.zero, Vector3.forward, 0, "ShieldWoodTower", "ShieldWood", "SwordIron");
+            Player.m_localPlayer = player;
+            Humanoid[] creatures =
+            {
+                Sleeper("Greyling A", new Vector3(0f, 0f, 1.5f)), Sleeper("Greyling B", new Vector3(0.8f, 0f, 1.6f)),
+                Sleeper("Greyling C", new Vector3(-0.8f, 0f, 1.8f)), Sleeper("Greyling behind", new Vector3(0f, 0f, -1.5f)),
+            };
+            Console.WriteLine($"-- Round shield and sword, blocking, {Plugin.BashKey.Value} (MaxTargets {Plugin.BashMaxTargets.Value}):");
+            int bashes = BashOnce(player, creatures, true);
+            Console.WriteLine("-- Again at once, within the cooldown (no bash; the sword's own swing goes ahead):");
+            BashOnce(player, creatures, false);
+            Plugin.BashMaxTargets.Value = 2;
+            World.Seconds(Plugin.BashCooldown.Value);
+            Console.WriteLine("-- After the cooldown, with MaxTargets 2:");
+            BashOnce(player, creatures, false);
+            Plugin.BashMaxTargets.Value = 3;
+            foreach (Humanoid c in creatures) UnityEngine.Object.Destroy(c.gameObject);
+            World.Seconds(Plugin.BashCooldown.Value);
+
+            Console.WriteLine("-- A planted tower shield between the player and a creature:");
+            player.EquipItem(player.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == "ShieldWoodTower"));
+            Plant(player);
+            player.EquipItem(player.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == "ShieldWood"));
+            Humanoid hidden = Sleeper("Greyling beyond the cover", new Vector3(0f, 0f, 2f));
+            World.Seconds(Plugin.BashCooldown.Value);
+            BashOnce(player, new[] { hidden }, false);
+            UnityEngine.Object.Destroy(hidden.gameObject);
+            UnityEngine.Object.Destroy(MobileCover.CoverWorld.Instances[0].gameObject);
+            World.Seconds(Plugin.BashCooldown.Value);
+
+            Humanoid target = Sleeper("Greyling", new Vector3(0f, 0f, 1.5f));
+            Console.WriteLine("-- Mistakes: not blocking");
+            World.Tap(Plugin.BashKey.Value);
+            World.Seconds(1f);
+            Console.WriteLine($"   health {target.GetHealth()}, bash running {Bashing.Bash.Local.Active}");
+            Console.WriteLine("-- without a shield (no bash; the sword's own swing goes ahead)");
+            ItemDrop.ItemData round = player.GetLeftItem();
+            player.UnequipItem(round);
+            BashOnce(player, new[] { target }, false);
+            player.EquipItem(round);
+            Console.WriteLine("-- with too little stamina");
+            player.UseStamina(player.GetStamina() - 2f);
+            BashOnce(player, new[] { target }, false);
+            UnityEngine.Object.Destroy(target.gameObject);
+
+            Console.WriteLine("-- Another player's owner raises its bash counter in its ZDO:");
+            Player other = World.Spawn<Player>("Other", new Vector3(5f, 0f, 0f), Vector3.forward, 2, "ShieldWood", "SwordIron");
+            World.Step(3);
+            RemoteBash(other);
+            Plugin.ShowOthers.Value = false;
+            Console.WriteLine("-- The same with \"6 - Multiplayer\" ShowOthers = false:");
+            RemoteBash(other);
+            return bashes > 0 ? 0 : 1;
+        }
+
+        static Humanoid Sleeper(string name, Vector3 at)
+        {
+            Humanoid h = World.Spawn<Humanoid>(name, at, Vector3.back);
+            h.GetComponent<MonsterAI>().m_sleeping = true;
+            return h;
+        }
+
+        static Vector3 LeftHand(Humanoid h) => h.GetComponent<VisEquipment>().m_leftHand.position;
+
+        /// <summary>Blocks, presses BashKey once, and prints stamina, skill, the shield hand during the bash and each creature after it.</summary>
+        static int BashOnce(Player player, Humanoid[] creatures, bool showHand)
+        {
+            Input.Press(KeyCode.Mouse1);
+            World.Step(3);
+            float stamina = player.GetStamina(), skill = player.GetSkillFactor(Skills.SkillType.Blocking);
+            float[] health = Array.ConvertAll(creatures, c => c.GetHealth());
+            Vector3 hand = LeftHand(player);
+            World.Tap(Plugin.BashKey.Value);
+            World.Step(4);
+            if (showHand) Console.WriteLine($"   left hand before {hand}, during the bash {LeftHand(player)}");
+            World.Seconds(0.6f);
+            Input.Release(KeyCode.Mouse1);
+            Console.WriteLine($"   stamina {stamina:0.#} -> {player.GetStamina():0.#}, Blocking skill level {skill * 100f:0} -> {player.GetSkillFactor(Skills.SkillType.Blocking) * 100f:0}");
+            int hits = 0;
+            for (int i = 0; i < creatures.Length; i++)
+            {
+                if (creatures[i].GetHealth() < health[i]) hits++;
+                Console.WriteLine($"   {creatures[i].m_name}: health {health[i]:0.#} -> {creatures[i].GetHealth():0.#}, at {creatures[i].transform.position}");
+            }
+            return hits;
+        }
+
+        static void RemoteBash(Player other)
+        {
+            ZDO zdo = GuardCombat.View(other).GetZDO();
+            Vector3 hand = LeftHand(other);
+            zdo.Set("Garravia.ShieldTactics.bash".GetStableHashCode(), zdo.GetInt("Garravia.ShieldTactics.bash".GetStableHashCode()) + 1);
+            World.Step(8);
+            Console.WriteLine($"   its left hand before {hand}, 8 frames later {LeftHand(other)}");
+            World.Seconds(1f);
+        }
         public static int Clash() { Console.WriteLine("clash: not yet"); return 0; }
         public static int Compat() { Console.WriteLine("compat: not yet"); return 0; }
     }
