@@ -277,7 +277,89 @@ namespace ShieldTactics.Example
             Console.WriteLine($"   its left hand before {hand}, 8 frames later {LeftHand(other)}");
             World.Seconds(1f);
         }
-        public static int Clash() { Console.WriteLine("clash: not yet"); return 0; }
+
+        /// <summary>Job 4: block with a round shield, Q against a facing creature, push it, and print both sides until the clash ends.</summary>
+        public static int Clash()
+        {
+            World.LoadPlugin();
+            Player player = World.Spawn<Player>("Viking", Vector3.zero, Vector3.forward, 0, "ShieldWoodTower", "ShieldBronzeBuckler", "ShieldWood", "SwordIron");
+            Player.m_localPlayer = player;
+            Humanoid foe = World.Spawn<Humanoid>("Greyling", new Vector3(0f, 0f, 1.2f), Vector3.back);
+            Console.WriteLine("-- Round shield, blocking, Q against an awake Greyling 1.2 m ahead, holding W:");
+            Vector3 hand = LeftHand(player) - player.transform.position;
+            bool locked = Lock(player, foe);
+            Input.Press(KeyCode.W);
+            while (Locked(player))
+            {
+                Input.Press(KeyCode.Mouse0);
+                for (int i = 0; i < 25 && Locked(player); i++) World.Step();
+                Input.Release(KeyCode.Mouse0);
+                Console.WriteLine($"   player {player.transform.position} stamina {player.GetStamina():0.#}, Greyling {foe.transform.position}; attacking {player.InAttack()}, shield hand {LeftHand(player) - player.transform.position} (before {hand})");
+            }
+            Console.WriteLine($"   clash {Locked(player)}, player staggered {player.IsStaggering()}");
+            Input.ReleaseAll();
+            World.Seconds(14f);
+            Console.WriteLine("-- A hit on the Greyling breaks the clash:");
+            Lock(player, foe);
+            foe.Damage(new HitData { m_damage = new DamageTypes { m_slash = 5f }, m_dir = Vector3.forward });
+            World.Step();
+            Console.WriteLine($"   clash {Locked(player)}, Greyling health {foe.GetHealth()}");
+            World.Seconds(1f);
+            Console.WriteLine("-- Releasing block lets go without penalty:");
+            Lock(player, foe);
+            Input.ReleaseAll();
+            World.Step(2);
+            Console.WriteLine($"   clash {Locked(player)}, player staggered {player.IsStaggering()}");
+            World.Seconds(1f);
+
+            Console.WriteLine("-- Mistakes: Q while not blocking");
+            World.Tap(KeyCode.Q); World.Step(3);
+            Console.WriteLine($"   clash {Locked(player)}");
+            foreach (string shield in new[] { "ShieldWoodTower", "ShieldBronzeBuckler" })
+            {
+                Console.WriteLine($"-- {shield}");
+                player.EquipItem(player.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == shield));
+                Lock(player, foe);
+                Input.ReleaseAll();
+            }
+            player.EquipItem(player.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == "ShieldWood"));
+            Console.WriteLine("-- no creature in front (the Greyling 3 m away)");
+            foe.GetComponent<MonsterAI>().m_sleeping = true;
+            Input.Press(KeyCode.Mouse1); World.Step(3);
+            foe.transform.position = player.transform.position + player.GetLookDir() * 3f;
+            World.Tap(KeyCode.Q); World.Step(2);
+            Console.WriteLine($"   clash {Locked(player)}");
+            Input.ReleaseAll();
+            foe.GetComponent<MonsterAI>().m_sleeping = false;
+            Console.WriteLine("-- a tamed Greyling");
+            GuardCombat.View(foe).GetZDO().Set("tamed".GetStableHashCode(), true);
+            Lock(player, foe); Input.ReleaseAll();
+            GuardCombat.View(foe).GetZDO().Set("tamed".GetStableHashCode(), false);
+            Console.WriteLine("-- a boss");
+            foe.m_boss = true;
+            Lock(player, foe); Input.ReleaseAll();
+            foe.m_boss = false;
+            Console.WriteLine("-- \"4 - Shield Clash\" Enabled = false");
+            ShieldClash.ClashModule.Enabled.Value = false;
+            Lock(player, foe); Input.ReleaseAll();
+            return locked ? 0 : 1;
+        }
+
+        static string Token(Character c) => GuardCombat.View(c).GetZDO().GetString(ShieldClash.ClashKeys.Token, "");
+        static bool Locked(Player player) => Token(player) != "";
+
+        /// <summary>Holds block, taps Q and prints whether both sides carry the same clash token.</summary>
+        static bool Lock(Player player, Humanoid foe)
+        {
+            foe.transform.position = player.transform.position + player.GetLookDir() * 1.2f;
+            Input.Press(KeyCode.Mouse1);
+            World.Step(3);
+            World.Tap(ShieldClash.ClashModule.ActivationKey.Value.MainKey);
+            World.Step(2);
+            bool locked = Locked(player) && Token(player) == Token(foe);
+            Console.WriteLine($"   clash {locked}, Greyling AI held {foe.GetComponent<ShieldClash.ClashAgent>().ServerLocked}");
+            return locked;
+        }
         public static int Compat() { Console.WriteLine("compat: not yet"); return 0; }
     }
 }

@@ -16,7 +16,9 @@ namespace ShieldTactics.Example
             string command = args.FirstOrDefault(a => !a.StartsWith("--")) ?? "load";
             int lang = Array.IndexOf(args, "--lang"), config = Array.IndexOf(args, "--config");
             if (lang >= 0 && lang + 1 < args.Length) Localization.instance.SetLanguage(args[lang + 1]);
-            Paths.ConfigPath = config >= 0 && config + 1 < args.Length ? args[config + 1] : System.IO.Path.Combine("BepInEx", "config");
+            // The jobs switch settings as they go; without --config they start from the defaults in a fresh folder.
+            Paths.ConfigPath = config >= 0 && config + 1 < args.Length ? args[config + 1]
+                : command == "load" ? System.IO.Path.Combine("BepInEx", "config") : System.IO.Directory.CreateTempSubdirectory("ShieldTactics").FullName;
             World.Build();
             switch (command)
             {

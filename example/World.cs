@@ -22,6 +22,7 @@ namespace ShieldTactics.Example
             foreach (Vector3 point in outline) model.Encapsulate(point);
             db.m_items.Add(Item("ShieldWoodTower", ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.Blocking, 30f, model.size, center: model.center));
             db.m_items.Add(Item("ShieldWood", ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.Blocking, 15f, new Vector3(0.8f, 0.8f, 0.1f)));
+            db.m_items.Add(Item("ShieldBronzeBuckler", ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.Blocking, 10f, new Vector3(0.5f, 0.5f, 0.1f)));
             db.m_items.Add(Item("SpearFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Spears, 0f, new Vector3(0.05f, 0.05f, 1.8f), "spear_poke", pierce: 20f));
             db.m_items.Add(Item("SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, 0f, new Vector3(0.05f, 0.05f, 1f), "swing_longsword", slash: 20f));
             new GameObject("Camera").AddComponent<GameCamera>();
