@@ -17,6 +17,7 @@ namespace ShieldTactics.Tests
         internal static string FreshWorld()
         {
             Frames.Clear();
+            Input.ReleaseAll();
             Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "st-tests-" + Path.GetRandomFileName());
             World.Build();
             return Paths.ConfigPath;
