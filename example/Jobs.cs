@@ -1,5 +1,8 @@
 // The job scenarios of the start, one method each.
 using System;
+using System.Linq;
+using BepInEx.Bootstrap;
+using HarmonyLib;
 using UnityEngine;
 
 namespace ShieldTactics.Example
@@ -360,6 +363,73 @@ namespace ShieldTactics.Example
             Console.WriteLine($"   clash {locked}, Greyling AI held {foe.GetComponent<ShieldClash.ClashAgent>().ServerLocked}");
             return locked;
         }
-        public static int Compat() { Console.WriteLine("compat: not yet"); return 0; }
+        /// <summary>Job 6: loads the ShieldBash stand-in before the plug-in; prints who takes the attack click and the add-on's key, its push past cover, and the plug-in without it.</summary>
+        public static int Compat()
+        {
+            var manager = new GameObject("BepInEx_Manager");
+            Chainloader.Load<ShieldBash.ShieldBashPlugin>(manager);
+            Plugin plugin = World.LoadPlugin();
+            Console.WriteLine("ShieldBash detected: " + Plugin.ShieldBashLoaded);
+            Console.WriteLine("Patched in ShieldBash.Bash: " + string.Join(", ", PatchedAddOn()));
+            Player player = World.Spawn<Player>("Viking", Vector3.zero, Vector3.forward, 0, "ShieldWoodTower", "ShieldWood", "SwordIron", "SpearFlint");
+            Player.m_localPlayer = player;
+            player.EquipItem(player.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == "ShieldWoodTower"));
+            Humanoid target = Sleeper("Greyling", new Vector3(0f, 0f, 1.5f));
+            Console.WriteLine($"-- Tower shield and spear, blocking, Left Click (ShieldBash key {ShieldBash.ShieldBashPlugin.BashKey.Value}):");
+            bool spear = AddOnRound(player, target, KeyCode.Mouse0) == 0 && target.GetHealth() < target.GetMaxHealth();
+            ShieldBash.ShieldBashPlugin.BashKey.Value = KeyCode.Mouse3;
+            Console.WriteLine("-- ShieldBash key on Mouse3: Mouse3, then Left Click while its bash runs:");
+            AddOnRound(player, target, KeyCode.Mouse3, KeyCode.Mouse0);
+            ShieldBash.ShieldBashPlugin.BashKey.Value = KeyCode.Mouse1;
+            player.EquipItem(player.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == "SwordIron"));
+            player.EquipItem(player.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == "ShieldWood"));
+            Console.WriteLine("-- Round shield and sword, blocking, Left Click:");
+            int hits = AddOnRound(player, target, KeyCode.Mouse0);
+            UnityEngine.Object.Destroy(target.gameObject);
+
+            Console.WriteLine("-- A planted tower shield between the player and a creature:");
+            player.EquipItem(player.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == "ShieldWoodTower"));
+            Plant(player);
+            player.EquipItem(player.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == "ShieldWood"));
+            Humanoid hidden = Sleeper("Greyling beyond the cover", new Vector3(0f, 0f, 1.9f));
+            AddOnRound(player, hidden, KeyCode.Mouse0);
+            Console.WriteLine("   strike scope left open: " + (MobileCover.CoverStrikeScope.Current != null));
+            UnityEngine.Object.Destroy(MobileCover.CoverWorld.Instances[0].gameObject);
+            UnityEngine.Object.Destroy(hidden.gameObject);
+
+            Console.WriteLine("-- Without ShieldBash (the plug-in loaded again alone):");
+            UnityEngine.Object.Destroy(manager);
+            UnityEngine.Object.Destroy(plugin.gameObject);
+            Chainloader.PluginInfos.Remove(ShieldBashCompatibility.PluginId);
+            World.LoadPlugin();
+            Console.WriteLine($"ShieldBash detected: {Plugin.ShieldBashLoaded}; patched in ShieldBash.Bash: {PatchedAddOn().Count()}");
+            World.Seconds(Plugin.BashCooldown.Value);
+            Console.WriteLine($"   our bash, {Plugin.BashKey.Value}:");
+            BashOnce(player, new[] { Sleeper("Greyling", new Vector3(0f, 0f, 1.5f)) }, false);
+            return spear && hits == 1 ? 0 : 1;
+        }
+
+        static System.Collections.Generic.IEnumerable<string> PatchedAddOn() => Harmony.GetAllPatchedMethods()
+            .Where(m => m.DeclaringType == typeof(ShieldBash.Bash) && Harmony.GetPatchInfo(m).Owners.Contains(Plugin.Id)).Select(m => m.Name);
+
+        /// <summary>Blocks, taps the keys, and prints the add-on's hits, both bashes, the attack and the creature; returns the add-on's new hits.</summary>
+        static int AddOnRound(Player player, Humanoid target, params KeyCode[] keys)
+        {
+            Input.Press(KeyCode.Mouse1);
+            World.Step(3);
+            int hits = ShieldBash.Bash.Hits;
+            float health = target.GetHealth(), stamina = player.GetStamina();
+            bool attacked = false, bashed = false, ours = false;
+            foreach (KeyCode key in keys)
+            {
+                World.Tap(key);
+                attacked |= player.InAttack(); bashed |= ShieldBash.Bash.Active; ours |= Bashing.Bash.Local.Active;
+            }
+            World.Seconds(1f);
+            Input.Release(KeyCode.Mouse1);
+            World.Step();
+            Console.WriteLine($"   ShieldBash bash {bashed}, hits +{ShieldBash.Bash.Hits - hits}; our bash {ours}; own attack {attacked}; stamina {stamina:0.#} -> {player.GetStamina():0.#}; {target.m_name} health {health:0.#} -> {target.GetHealth():0.#}");
+            return ShieldBash.Bash.Hits - hits;
+        }
     }
 }

@@ -1,8 +1,10 @@
 // Stand-in for the separate "sysarel.ShieldBash" plug-in, which is not served: a plain shield
 // bash with the members the compatibility code looks up (Bash.CanStart, BlockVanillaAttack,
-// Active, DoHit, Push and the plug-in's static BashKey setting).
+// Active, DoHit, Push and the plug-in's static BashKey setting). On Mouse1, the block button, the
+// bash goes out on the attack click made while blocking; on any other key, on that key.
 using BepInEx;
 using BepInEx.Configuration;
+using HarmonyLib;
 using UnityEngine;
 
 namespace ShieldBash
@@ -11,16 +13,26 @@ namespace ShieldBash
     public class ShieldBashPlugin : BaseUnityPlugin
     {
         public static ConfigEntry<KeyCode> BashKey;
-        private void Awake() => BashKey = Config.Bind("General", "BashKey", KeyCode.Mouse1, "Key that bashes while blocking.");
+        private Harmony harmony;
+
+        private void Awake()
+        {
+            BashKey = Config.Bind("General", "BashKey", KeyCode.Mouse1, "Key that bashes while blocking.");
+            harmony = new Harmony("sysarel.ShieldBash");
+            harmony.CreateClassProcessor(typeof(Bash)).Patch();
+        }
+
+        private void OnDestroy() => harmony?.UnpatchAll("sysarel.ShieldBash");
 
         private void Update()
         {
             Player p = Player.m_localPlayer;
             Bash.Tick(Time.deltaTime);
-            if (p && Input.GetKeyDown(BashKey.Value) && Bash.CanStart(p)) Bash.Begin(p);
+            if (p && !Bash.OnAttack && Input.GetKeyDown(BashKey.Value) && Bash.CanStart(p)) Bash.Begin(p);
         }
     }
 
+    [HarmonyPatch]
     public static class Bash
     {
         private static float timer;
@@ -30,8 +42,20 @@ namespace ShieldBash
         public static bool CanStart(Player p) =>
             !Active && p.IsBlocking() && p.GetLeftItem() != null && p.GetLeftItem().m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield && p.HaveStamina(10f);
 
-        /// <summary>While a bash runs, the game's own attack is held back.</summary>
-        public static bool BlockVanillaAttack(Humanoid h, bool secondary) => Active && h == Player.m_localPlayer;
+        internal static bool OnAttack => ShieldBashPlugin.BashKey.Value == KeyCode.Mouse1;
+
+        /// <summary>While a bash runs, and on the attack click that bashes, the game's own attack is held back.</summary>
+        public static bool BlockVanillaAttack(Humanoid h, bool secondary) =>
+            h == Player.m_localPlayer && (Active || OnAttack && !secondary && h.IsBlocking());
+
+        [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.StartAttack)), HarmonyPrefix]
+        private static bool StartAttackPrefix(Humanoid __instance, bool secondaryAttack, ref bool __result)
+        {
+            if (OnAttack && !secondaryAttack && __instance == Player.m_localPlayer && CanStart(Player.m_localPlayer)) Begin(Player.m_localPlayer);
+            if (!BlockVanillaAttack(__instance, secondaryAttack)) return true;
+            __result = false;
+            return false;
+        }
 
         internal static void Begin(Player p) { p.UseStamina(10f); timer = 0.6f; DoHit(p); }
         internal static void Tick(float dt) => timer = Mathf.Max(0f, timer - dt);
