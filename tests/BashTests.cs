@@ -82,12 +82,7 @@ namespace ShieldTactics.Tests
         {
             Scene("ShieldWoodTower", "ShieldWood", "SwordIron");
             player.EquipItem(player.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == "ShieldWoodTower"));
-            Input.Press(KeyCode.Mouse1);
-            World.Step(3);
-            World.Tap(KeyCode.E);
-            World.Step(30);
-            Input.ReleaseAll();
-            Assert.Single(MobileCover.CoverWorld.Instances);
+            CoverTests.Plant();
             player.EquipItem(player.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == "ShieldWood"));
             Humanoid hidden = Sleeper(new Vector3(0f, 0f, 2f));
             Assert.True(Press());

@@ -73,12 +73,7 @@ namespace ShieldTactics.Tests
         public void CoverCancelsTheAddOnsPush_AndTheStrikeScopeClosesWhenItsHitThrows()
         {
             Scene<ShieldBashPlugin>();
-            Input.Press(KeyCode.Mouse1);
-            World.Step(3);
-            World.Tap(KeyCode.E);
-            World.Step(30);
-            Input.ReleaseAll();
-            Assert.Single(MobileCover.CoverWorld.Instances);
+            CoverTests.Plant();
             ItemDrop.ItemData round = World.NewItem("ShieldWood");
             player.GetInventory().AddItem(round);
             player.EquipItem(round);

@@ -17,6 +17,17 @@ namespace ShieldTactics.Tests
             Object.Destroy(blast);
         }
 
+        /// <summary>Block + E with the tower shield in hand; one cover stands afterwards.</summary>
+        internal static void Plant()
+        {
+            Input.Press(KeyCode.Mouse1);
+            World.Step(3);
+            World.Tap(KeyCode.E);
+            World.Step(30);
+            Input.ReleaseAll();
+            Assert.Single(CoverWorld.Instances);
+        }
+
         [Fact]
         public void BlockAndE_PlantsTheTowerShield_ItTakesTheHitUntilItFalls_EPicksItUpWithItsWear()
         {
@@ -24,12 +35,7 @@ namespace ShieldTactics.Tests
             World.LoadPlugin();
             Player player = World.Spawn<Player>("Viking", Vector3.zero, Vector3.forward, 0, "ShieldWoodTower");
             Player.m_localPlayer = player;
-            Input.Press(KeyCode.Mouse1);
-            World.Step(3);
-            World.Tap(KeyCode.E);
-            World.Step(30);
-            Input.ReleaseAll();
-            Assert.Single(CoverWorld.Instances);
+            Plant();
             CoverWorld cover = CoverWorld.Instances[0];
             Assert.True(cover.Standing);
             Assert.Null(player.GetLeftItem());
