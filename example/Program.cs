@@ -46,15 +46,13 @@ namespace ShieldTactics.Example
             Console.WriteLine("Patched methods: " + Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.Id)));
             Console.WriteLine("ShieldBash detected: " + Plugin.ShieldBashLoaded);
             Console.WriteLine("BashPose added: " + (bool)plugin.GetComponent<Bashing.BashPose>());
-            Player player = World.Spawn<Player>("Viking", Vector3.zero, Vector3.forward);
-            Player.m_localPlayer = player;
-            GuardCombat.View(player).GetZDO().Set(GuardCombat.GuardHash, true);
-            World.Step(2);
-            Console.WriteLine($"Before unload: GuardPose {(bool)player.GetComponent<GuardPose>()}, ClashAgent {(bool)player.GetComponent<ShieldClash.ClashAgent>()}");
+            Console.WriteLine("-- A player guards with tower shield and spear (block + Left Click):");
+            Player player = Thrust("ShieldWoodTower", true, 15);
+            Console.WriteLine($"Before unload: GuardPose {(bool)player.GetComponent<GuardPose>()}, ClashAgent {(bool)player.GetComponent<ShieldClash.ClashAgent>()}, guard flag in ZDO: {Flag(player)}");
             UnityEngine.Object.Destroy(plugin.gameObject);
             Console.WriteLine("After unload: patched methods of " + Plugin.Id + ": " + Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.Id)));
             Console.WriteLine($"After unload: GuardPose {(bool)player.GetComponent<GuardPose>()}, ClashAgent {(bool)player.GetComponent<ShieldClash.ClashAgent>()}, ClashPose {(bool)player.GetComponent<ShieldClash.ClashPose>()}");
-            Console.WriteLine("Guard flag in ZDO: " + GuardCombat.View(player).GetZDO().GetBool(GuardCombat.GuardHash));
+            Console.WriteLine("After unload: guard flag in ZDO: " + Flag(player));
             return 0;
         }
     }

@@ -34,15 +34,12 @@ namespace ShieldTactics.MobileCover
 
         private void OnDestroy() { Instances.Remove(this); }
 
-        /// <summary>Holds the planted pose; fallen cover lies tipped forward about its base.</summary>
+        /// <summary>Holds the stored pose.</summary>
         private void Update()
         {
             ZDO zdo = Zdo;
             if (zdo == null) return;
-            Quaternion rotation = zdo.GetQuaternion(CoverKeys.Rotation, transform.rotation);
-            Vector3 facing = rotation * Quaternion.Inverse(zdo.GetQuaternion(CoverKeys.Alignment, Quaternion.identity)) * Vector3.forward;
-            if (!Standing) rotation = Quaternion.AngleAxis(90f, Vector3.Cross(Vector3.up, facing)) * rotation;
-            transform.SetPositionAndRotation(zdo.GetVec3(CoverKeys.Position, transform.position), rotation);
+            transform.SetPositionAndRotation(zdo.GetVec3(CoverKeys.Position, transform.position), zdo.GetQuaternion(CoverKeys.Rotation, transform.rotation));
         }
 
         /// <summary>A planted drop whose item lacks a wear record gets one from its stored stability.</summary>

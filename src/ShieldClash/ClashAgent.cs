@@ -12,7 +12,6 @@ using System;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-
 using UnityEngine;
 
 namespace ShieldTactics.ShieldClash

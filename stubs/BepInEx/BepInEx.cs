@@ -27,9 +27,7 @@ namespace BepInEx
     public sealed class BepInDependency : Attribute
     {
         [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { DependencyGUID = guid; Flags = flags; }
+        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { }
     }
 
     public class PluginInfo
@@ -100,8 +98,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
     }
 }
 
@@ -109,8 +105,6 @@ namespace BepInEx.Configuration
 {
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type t) { ValueType = t; }
         public abstract object Clamp(object value);
         public abstract string ToDescriptionString();
     }
@@ -119,7 +113,7 @@ namespace BepInEx.Configuration
     {
         public T MinValue { get; }
         public T MaxValue { get; }
-        public AcceptableValueRange(T min, T max) : base(typeof(T))
+        public AcceptableValueRange(T min, T max)
         {
             if (max.CompareTo(min) < 0) throw new ArgumentException("max must not be below min");
             MinValue = min; MaxValue = max;
@@ -136,9 +130,8 @@ namespace BepInEx.Configuration
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
-        { Description = description ?? ""; AcceptableValues = acceptableValues; Tags = tags; }
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
+        { Description = description ?? ""; AcceptableValues = acceptableValues; }
     }
 
     public sealed class ConfigDefinition
@@ -173,7 +166,6 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T value;
-        public event EventHandler SettingChanged;
         internal ConfigEntry(ConfigFile file, ConfigDefinition def, T defaultValue, ConfigDescription description)
             : base(file, def, typeof(T), defaultValue, description) { value = (T)ClampValue(defaultValue); }
         public T Value
@@ -184,8 +176,7 @@ namespace BepInEx.Configuration
                 T clamped = (T)ClampValue(value);
                 if (Equals(this.value, clamped)) return;
                 this.value = clamped;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
-                ConfigFile.OnSettingChanged();
+                ConfigFile.Save();
             }
         }
         public override object BoxedValue { get => Value; set => Value = (T)value; }
@@ -197,7 +188,6 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, string> orphans = new Dictionary<ConfigDefinition, string>();
         private readonly BepInPlugin owner;
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
         public IEnumerable<ConfigDefinition> Keys => entries.Keys;
 
         public ConfigFile(string path, bool saveOnInit, BepInPlugin owner = null)
@@ -236,11 +226,9 @@ namespace BepInEx.Configuration
             var entry = new ConfigEntry<T>(this, def, defaultValue, description);
             entries[def] = entry;
             if (orphans.Remove(def, out string text)) entry.SetSerializedValue(text);
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
-
-        internal void OnSettingChanged() { if (SaveOnConfigSet) Save(); }
 
         public void Save()
         {
@@ -303,7 +291,6 @@ namespace BepInEx.Configuration
         private bool ModifiersHeld() => Modifiers.All(Input.GetKey);
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
         public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
 
         public override string ToString() => MainKey == KeyCode.None ? "Not set" : string.Join(" + ", new[] { MainKey }.Concat(Modifiers));
         public static KeyboardShortcut Deserialize(string text)

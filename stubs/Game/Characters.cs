@@ -91,6 +91,8 @@ public class Character : MonoBehaviour
     public virtual bool IsDebugFlying() => false;
     public bool IsOnGround() => Physics.Raycast(transform.position + Vector3.up * 0.2f, Vector3.down, 0.4f, LayerMask.GetMask("terrain", "Default", "static_solid", "piece"));
     public bool IsStaggering() => m_staggerTimer > 0f;
+    /// <summary>A character is knocked back while a hit's push is still carrying it.</summary>
+    public bool IsKnockedBack() => m_pushForce.sqrMagnitude > 0f;
     public void Stagger(Vector3 forceDirection) { m_staggerTimer = 1f; m_moveDir = Vector3.zero; }
     public virtual bool InAttack() => false;
     public virtual bool IsBlocking() => false;
@@ -114,7 +116,7 @@ public class Character : MonoBehaviour
 public class Humanoid : Character
 {
     protected ItemDrop.ItemData m_rightItem, m_leftItem;
-    protected Attack m_currentAttack, m_previousAttack;
+    protected Attack m_currentAttack;
     protected VisEquipment m_visEquipment;
     protected Inventory m_inventory = new Inventory();
 
@@ -129,7 +131,7 @@ public class Humanoid : Character
         base.CustomFixedUpdate(dt);
         if (m_currentAttack == null) return;
         m_currentAttack.Update(dt);
-        if (m_currentAttack.IsDone()) { m_previousAttack = m_currentAttack; m_currentAttack = null; }
+        if (m_currentAttack.IsDone()) m_currentAttack = null;
     }
 
     public Inventory GetInventory() => m_inventory;
@@ -257,7 +259,6 @@ public class Player : Humanoid
         return Physics.Raycast(eye, m_lookDir, out RaycastHit hit, 3f, LayerMask.GetMask("item", "piece", "Default")) && hit.collider.GetComponentInParent<ItemDrop>() != null
             ? hit.collider.GetComponentInParent<ItemDrop>().gameObject : null;
     }
-    public GameObject GetHoverObject() => m_hovering;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool Interact(GameObject go, bool hold, bool alt)
@@ -272,7 +273,6 @@ public class Player : Humanoid
     public void UseStamina(float v) { m_stamina = Mathf.Max(0f, m_stamina - v); m_staminaRegenTimer = m_staminaRegenDelay; }
     public void RaiseSkill(Skills.SkillType skill, float value = 1f) => m_skills.RaiseSkill(skill, value);
     public float GetSkillFactor(Skills.SkillType skill) => m_skills.GetLevel(skill) / 100f;
-    public float GetSkillLevel(Skills.SkillType skill) => m_skills.GetLevel(skill);
     public string GetPlayerName() => m_name;
     public bool InPlaceMode() => false;
     public void Message(MessageHud.MessageType type, string msg, int amount = 0) => MessageHud.instance.ShowMessage(type, msg);
@@ -439,17 +439,12 @@ public class MessageHud : MonoBehaviour
     public void ShowMessage(MessageType type, string text) { Shown.Add(text); System.Console.WriteLine("  [hud] " + text); }
 }
 
+/// <summary>The view camera; with no screen here, a shake has nothing to move.</summary>
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
-    public float Shake { get; private set; }
     private void Awake() => instance = this;
-    public void AddShake(Vector3 point, float range, float strength, bool continous)
-    {
-        float distance = Player.m_localPlayer ? Vector3.Distance(point, Player.m_localPlayer.transform.position) : 0f;
-        if (distance < range) Shake = Mathf.Max(Shake, strength * (1f - distance / range));
-    }
-    private void Update() => Shake = Mathf.MoveTowards(Shake, 0f, Time.deltaTime);
+    public void AddShake(Vector3 point, float range, float strength, bool continous) { }
 }
 
 public static class ZInput

@@ -196,7 +196,6 @@ public class Attack
         if (m_time >= m_length) m_attackDone = true;
     }
     public bool IsDone() => m_attackDone || m_abortAttack;
-    public void Abort() => m_abortAttack = true;
 
     public void OnAttackTrigger()
     {

@@ -11,7 +11,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public long UserID { get; }
     public uint ID { get; }
     public ZDOID(long user, uint id) { UserID = user; ID = id; }
-    public bool IsNone() => UserID == 0L && ID == 0u;
     public bool Equals(ZDOID o) => o.UserID == UserID && o.ID == ID;
     public override bool Equals(object o) => o is ZDOID z && Equals(z);
     public override int GetHashCode() => HashCode.Combine(UserID, ID);
@@ -78,9 +77,7 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
     public ZDO GetZDO() => m_zdo;
-    public void ClaimOwnership() => m_zdo?.SetOwner(ZDOMan.GetSessionID());
 
-    public void Register(string name, Action<long> f) => rpcs[name] = (s, a) => f(s);
     public void Register<T>(string name, Action<long, T> f) => rpcs[name] = (s, a) => f(s, (T)a[0]);
     public void Register<T, U>(string name, Action<long, T, U> f) => rpcs[name] = (s, a) => f(s, (T)a[0], (U)a[1]);
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => rpcs[name] = (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2]);

@@ -82,9 +82,6 @@ namespace UnityEngine
             foreach (var s in runtimeAnimatorController.States)
                 if (s.state == state) { stateTag = s.tag; clip = s.clip; stateTime = 0f; return; }
         }
-        public void SetTrigger(string name) => Play(name);
-        public void SetBool(string name, bool value) { }
-        public void SetFloat(string name, float value) { }
 
         public bool IsInTransition(int layer) => false;
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => new AnimatorStateInfo
@@ -125,8 +122,6 @@ namespace UnityEngine
 
     public struct HumanPose
     {
-        public Vector3 bodyPosition;
-        public Quaternion bodyRotation;
         public float[] muscles;
     }
 
@@ -187,7 +182,30 @@ namespace UnityEngine
         {
             if (!avatar || !avatar.isValid) throw new InvalidOperationException("invalid avatar");
             pose.muscles ??= new float[HumanTrait.MuscleCount];
-            for (int i = 0; i < HumanTrait.Muscles.Count; i++) pose.muscles[i] = 0f;
+            var muscles = HumanTrait.Muscles;
+            for (int i = 0; i < muscles.Count; i++)
+            {
+                Transform bone = Bone(muscles[i].bone);
+                if (bone == null) { pose.muscles[i] = 0f; continue; }
+                Vector3 axis = muscles[i].axis;
+                Quaternion turn = Quaternion.Inverse(rest[bone]) * bone.localRotation;
+                float radians;
+                if (i + 1 < muscles.Count && muscles[i + 1].bone == muscles[i].bone)
+                {
+                    // The first of a bone's two muscles turns before the second, which leaves the
+                    // second axis alone: the first angle is the one that carries that axis where it lies.
+                    Vector3 second = muscles[i + 1].axis, carried = turn * second;
+                    radians = MathF.Atan2(Vector3.Dot(axis, Vector3.Cross(second, carried)), Vector3.Dot(second, carried));
+                }
+                else
+                {
+                    if (i > 0 && muscles[i - 1].bone == muscles[i].bone)
+                        turn = Quaternion.AngleAxis(-pose.muscles[i - 1] * HumanTrait.Range, muscles[i - 1].axis) * turn;
+                    float along = Vector3.Dot(new Vector3(turn.x, turn.y, turn.z), axis), w = turn.w;
+                    radians = 2f * MathF.Atan2(w < 0f ? -along : along, MathF.Abs(w));
+                }
+                pose.muscles[i] = radians * Mathf.Rad2Deg / HumanTrait.Range;
+            }
         }
 
         /// <summary>Writes the bones: each bone's rest rotation turned by its muscles.</summary>
@@ -215,15 +233,10 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
-    public class Renderer : Component
+    public class MeshRenderer : Component
     {
         public bool enabled = true;
-        public Bounds bounds;
     }
-
-    public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { }
 }

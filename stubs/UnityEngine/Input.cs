@@ -17,17 +17,14 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> Up = new HashSet<KeyCode>();
 
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
 
         /// <summary>Host side: the key goes down now and stays held until Release.</summary>
         public static void Press(KeyCode key) { if (Held.Add(key)) Down.Add(key); }
-        public static void Release(KeyCode key) { if (Held.Remove(key)) Up.Add(key); }
+        public static void Release(KeyCode key) { Held.Remove(key); }
         public static void ReleaseAll() { foreach (KeyCode k in new List<KeyCode>(Held)) Release(k); }
-        internal static void EndFrame() { Down.Clear(); Up.Clear(); }
+        internal static void EndFrame() => Down.Clear();
     }
 }

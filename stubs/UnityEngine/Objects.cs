@@ -40,8 +40,6 @@ namespace UnityEngine
         public override string ToString() => name;
 
         public static void Destroy(Object o) { if (Alive(o)) o.DestroyNow(); }
-        public static void Destroy(Object o, float delay) => Destroy(o);
-        public static void DestroyImmediate(Object o) => Destroy(o);
         internal virtual void DestroyNow() { destroyed = true; }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object =>
@@ -53,7 +51,6 @@ namespace UnityEngine
             copy.name = original.name + "(Clone)";
             return copy;
         }
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
     }
 
     public sealed class GameObject : Object
@@ -62,11 +59,9 @@ namespace UnityEngine
         internal readonly List<Component> Components = new List<Component>();
         private bool active = true;
         public int layer;
-        public string tag = "Untagged";
         public Transform transform { get; }
         public GameObject gameObject => this;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -74,12 +69,7 @@ namespace UnityEngine
             transform = new Transform();
             Attach(transform);
         }
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components) AddComponent(t);
-        }
 
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) { active = value; }
 
@@ -94,8 +84,6 @@ namespace UnityEngine
             return c;
         }
         public T GetComponent<T>() => Components.Where(c => c).OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type t) => Components.FirstOrDefault(c => c && t.IsInstanceOfType(c));
-        public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null; }
         public T[] GetComponents<T>() => Components.Where(c => c).OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -136,10 +124,7 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-        public string tag => gameObject.tag;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type t) => gameObject.GetComponent(t);
-        public bool TryGetComponent<T>(out T c) => gameObject.TryGetComponent(out c);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -155,7 +140,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled = true;
-        public bool isActiveAndEnabled => enabled && gameObject && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -174,28 +158,17 @@ namespace UnityEngine
             }
             if (m == null) return;
             try { m.Invoke(this, null); }
-            catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+            catch (TargetInvocationException e) { Console.Error.WriteLine("Exception: " + e.InnerException); }
         }
         internal void Created() { if (gameObject.activeInHierarchy) { Send("Awake"); Send("OnEnable"); } }
         internal override void DestroyNow() { if (enabled) Send("OnDisable"); Send("OnDestroy"); base.DestroyNow(); }
         internal int Order => GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
 
-        public void Invoke(string method, float delay) => Send(method);
-        public bool IsInvoking(string method) => false;
-        public void CancelInvoke(string method) { }
-    }
-
-    public static class Debug
-    {
-        public static void Log(object m) => Console.WriteLine(m);
-        public static void LogWarning(object m) => Console.WriteLine("Warning: " + m);
-        public static void LogError(object m) => Console.Error.WriteLine("Error: " + m);
-        public static void LogException(Exception e) => Console.Error.WriteLine("Exception: " + e);
     }
 
     public static class Time
     {
-        public static float time, deltaTime, fixedTime, fixedDeltaTime = 0.02f, unscaledTime;
+        public static float time, deltaTime, fixedTime, fixedDeltaTime = 0.02f;
         public static int frameCount;
     }
 
@@ -224,7 +197,6 @@ namespace UnityEngine
             Physics.Simulate(dt);
             Time.fixedTime += dt;
             Time.time += dt;
-            Time.unscaledTime += dt;
             Animator.AdvanceAll(dt);
             Run("Update");
             Run("LateUpdate");
@@ -247,7 +219,7 @@ namespace UnityEngine
         /// <summary>Copies a game object, its components' fields and its children, then wakes the copy.</summary>
         internal static GameObject Copy(GameObject original, Transform parent)
         {
-            var copy = new GameObject(original.name) { layer = original.layer, tag = original.tag };
+            var copy = new GameObject(original.name) { layer = original.layer };
             copy.transform.SetParent(parent, false);
             copy.transform.localPosition = original.transform.localPosition;
             copy.transform.localRotation = original.transform.localRotation;
