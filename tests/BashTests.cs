@@ -39,7 +39,7 @@ namespace ShieldTactics.Tests
         }
 
         [Fact]
-        public void BlockingBash_HitsTheNearestInFrontUpToTheCap_WithBluntDamageAndStamina()
+        public void BlockingBash_HitsTheNearestInFrontUpToTheCap_WithBluntDamageAndStamina_OthersReplayItWithShowOthers()
         {
             Scene("ShieldWood", "SwordIron");
             Plugin.BashMaxTargets.Value = 2;
@@ -53,10 +53,23 @@ namespace ShieldTactics.Tests
             Assert.True(near.transform.position.z > 1.5f);
             Assert.Equal(100f, third.GetHealth());
             Assert.Equal(100f, behind.GetHealth());
+
+            Player other = World.Spawn<Player>("Other", new Vector3(5f, 0f, 0f), Vector3.forward, 2, "ShieldWood");
+            World.Step(3);
+            ZDO zdo = GuardCombat.View(other).GetZDO();
+            int key = "Garravia.ShieldTactics.bash".GetStableHashCode();
+            zdo.Set(key, 1);
+            World.Step(2);
+            Assert.True(BashNet.Get(other).Motion.Active);
+            World.Seconds(1f);
+            Plugin.ShowOthers.Value = false;
+            zdo.Set(key, 2);
+            World.Step(2);
+            Assert.Null(BashNet.Get(other));
         }
 
         [Fact]
-        public void NoBashWithoutBlockOrShieldOrStamina_OnCooldown_OrWhenTheGuardTakesTheKey()
+        public void NoBashWithoutBlockOrShieldOrStamina_OnCooldown_WhileKnockedBack_OrWhenTheGuardTakesTheKey()
         {
             Scene("ShieldWood", "SwordIron");
             Assert.False(Press(block: false));
@@ -64,6 +77,9 @@ namespace ShieldTactics.Tests
             Assert.True(Press());
             Assert.False(Press());
             World.Seconds(Plugin.BashCooldown.Value);
+            player.Damage(new HitData { m_dir = Vector3.back, m_pushForce = 250f });
+            Assert.False(Press());
+            World.Seconds(1f);
             player.UseStamina(player.GetStamina() - 1f);
             Assert.False(Press());
             World.Seconds(Plugin.BashCooldown.Value);
@@ -78,7 +94,7 @@ namespace ShieldTactics.Tests
         }
 
         [Fact]
-        public void CoverBetweenStopsTheBashForThatCreature_AndOthersReplayIt_OnlyWithShowOthers()
+        public void CoverBetweenStopsTheBashForThatCreature()
         {
             Scene("ShieldWoodTower", "ShieldWood", "SwordIron");
             player.EquipItem(player.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == "ShieldWoodTower"));
@@ -87,19 +103,6 @@ namespace ShieldTactics.Tests
             Humanoid hidden = Sleeper(new Vector3(0f, 0f, 2f));
             Assert.True(Press());
             Assert.Equal(100f, hidden.GetHealth());
-
-            Player other = World.Spawn<Player>("Other", new Vector3(5f, 0f, 0f), Vector3.forward, 2, "ShieldWood");
-            World.Step(3);
-            ZDO zdo = GuardCombat.View(other).GetZDO();
-            int key = "Garravia.ShieldTactics.bash".GetStableHashCode();
-            zdo.Set(key, 1);
-            World.Step(2);
-            Assert.True(BashNet.Get(other).Motion.Active);
-            World.Seconds(1f);
-            Plugin.ShowOthers.Value = false;
-            zdo.Set(key, 2);
-            World.Step(2);
-            Assert.Null(BashNet.Get(other));
         }
     }
 }

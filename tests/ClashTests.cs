@@ -94,7 +94,7 @@ namespace ShieldTactics.Tests
         }
 
         [Fact]
-        public void Rules_RoundShields_BodyLimits_Resistance_CostAndCriticalStamina()
+        public void Rules_RoundShields_BodyLimits_Resistance_CostCriticalStamina_AndAFreshPressWhileEligible()
         {
             Assert.True(ClashRules.IsRound("ShieldBanded"));
             Assert.False(ClashRules.IsRound("ShieldWoodTower"));
@@ -113,6 +113,16 @@ namespace ShieldTactics.Tests
             Assert.True(ClashRules.Critical(15, 100, 0.15));
             Assert.False(ClashRules.Critical(16, 100, 0.15));
             Assert.True(ClashRules.Critical(50, 0, 0.15));
+
+            var press = new ClashPress();
+            Assert.False(press.Sample(true, false));
+            Assert.False(press.Sample(true, true));
+            Assert.False(press.Reserved);
+            press.Sample(false, true);
+            Assert.True(press.Sample(true, true));
+            Assert.True(press.Consumes(true, false));
+            press.Sample(false, false);
+            Assert.False(press.Consumes(true, false));
         }
 
         [Fact]
@@ -133,16 +143,6 @@ namespace ShieldTactics.Tests
             Assert.False(lease.Begin(1, a, 20));
             for (int i = 0; i < 64; i++) { Assert.True(lease.Begin(3, Guid.NewGuid().ToString("N"), 100 + i)); lease.End(); }
             Assert.True(lease.Begin(1, a, 200));
-
-            var press = new ClashPress();
-            Assert.False(press.Sample(true, false));
-            Assert.False(press.Sample(true, true));
-            Assert.False(press.Reserved);
-            press.Sample(false, true);
-            Assert.True(press.Sample(true, true));
-            Assert.True(press.Consumes(true, false));
-            press.Sample(false, false);
-            Assert.False(press.Consumes(true, false));
         }
     }
 }

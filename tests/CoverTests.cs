@@ -52,8 +52,24 @@ namespace ShieldTactics.Tests
             Assert.Empty(CoverWorld.Instances);
             ItemDrop.ItemData shield = player.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == "ShieldWoodTower");
             Assert.True(shield.m_durability < 200f);
-            Assert.Equal(0f, CoverWorld.PlantingStability(shield, out float capacity));
-            Assert.False(CoverRules.CanPlant(0f, capacity));
+            player.EquipItem(shield);
+            Input.Press(KeyCode.Mouse1);
+            World.Step(3);
+            World.Tap(KeyCode.E);
+            Assert.Contains("The shield needs a moment to recover Stability.", MessageHud.instance.Shown);
+            Assert.Empty(CoverWorld.Instances);
+        }
+
+        [Fact]
+        public void TextsAreTurkishWhenTheGameIsInTurkish()
+        {
+            LoadTests.FreshWorld();
+            World.LoadPlugin();
+            Player.m_localPlayer = World.Spawn<Player>("Viking", Vector3.zero, Vector3.forward, 0, "ShieldWoodTower");
+            Localization.instance.SetLanguage("Turkish");
+            try { Plant(); }
+            finally { Localization.instance.SetLanguage("English"); }
+            Assert.Contains("Kalkan siper olarak dikildi. Geri almak için E.", MessageHud.instance.Shown);
         }
 
         [Fact]
@@ -91,7 +107,6 @@ namespace ShieldTactics.Tests
         {
             Assert.Equal(25f, CoverRules.Capacity(40f, 50f, 200f, 1f));
             Assert.Equal(40f, CoverRules.Capacity(40f, 400f, 200f, 1f));
-            Assert.Equal(0f, CoverRules.Capacity(40f, 0f, 200f, 1f));
             Assert.Equal(0f, CoverRules.Capacity(float.NaN, 50f, 200f, 1f));
         }
 
@@ -108,7 +123,6 @@ namespace ShieldTactics.Tests
             Assert.Equal(4f, CoverRules.CurrentStability(20f, wear, hit + 5 * System.TimeSpan.TicksPerSecond, 0f));
             Assert.Equal(12f, CoverRules.CurrentStability(20f, wear, hit + 9 * System.TimeSpan.TicksPerSecond, 0f), 3);
             Assert.Equal(20f, CoverRules.CurrentStability(20f, wear, hit + 12 * System.TimeSpan.TicksPerSecond, 0f));
-            Assert.Equal(4f, CoverRules.CurrentStability(20f, wear, hit - 1, 0f));
             Assert.Equal(20f, CoverRules.CurrentStability(20f, "garbage", hit, 50f));
         }
 

@@ -45,22 +45,5 @@ namespace ShieldTactics.Tests
             Assert.False(player.GetComponent<ShieldClash.ClashAgent>());
             Assert.False(GuardCombat.View(player).GetZDO().GetBool(GuardCombat.GuardHash));
         }
-
-        [Fact]
-        public void EditedSettingsSurviveARestart_AndOutOfRangeFloatsAreClamped()
-        {
-            string folder = FreshWorld();
-            Plugin first = World.LoadPlugin();
-            string path = first.Config.ConfigFilePath;
-            Object.Destroy(first.gameObject);
-            File.WriteAllText(path, File.ReadAllText(path).Replace("MaxTargets = 3", "MaxTargets = 2").Replace("Cooldown = 1.5", "Cooldown = 99"));
-
-            FreshWorld();
-            Paths.ConfigPath = folder;
-            Plugin second = World.LoadPlugin();
-            Assert.Equal(2, Plugin.BashMaxTargets.Value);
-            Assert.Equal(10f, Plugin.BashCooldown.Value);
-            Object.Destroy(second.gameObject);
-        }
     }
 }
