@@ -51,14 +51,14 @@ namespace ShieldTactics
         active == null || bashKey == null)
         throw new InvalidOperationException("ShieldBash API changed; compatibility patch could not be applied.");
 
-      // CreateDelegate throws unless the getter returns exactly bool.
-      bashActive = (Func<bool>)Delegate.CreateDelegate(typeof(Func<bool>), active);
-      harmony.Patch(canStart, prefix: new HarmonyMethod(typeof(ShieldBashCompatibility), nameof(CanStartPrefix)));
-      harmony.Patch(blocks, prefix: new HarmonyMethod(typeof(ShieldBashCompatibility), nameof(BlockAttackPrefix)));
       var hit = type.GetMethod("DoHit", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, new[] { typeof(Player) }, null);
       var push = type.GetMethod("Push", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null,
         new[] { typeof(Player), typeof(Character), typeof(Vector3) }, null);
       if (hit == null || push == null) throw new InvalidOperationException("ShieldBash cover collision API changed.");
+      // CreateDelegate throws unless the getter returns exactly bool.
+      bashActive = (Func<bool>)Delegate.CreateDelegate(typeof(Func<bool>), active);
+      harmony.Patch(canStart, prefix: new HarmonyMethod(typeof(ShieldBashCompatibility), nameof(CanStartPrefix)));
+      harmony.Patch(blocks, prefix: new HarmonyMethod(typeof(ShieldBashCompatibility), nameof(BlockAttackPrefix)));
       harmony.Patch(hit, prefix: new HarmonyMethod(typeof(ShieldBashCompatibility), nameof(BashHitPrefix)),
         finalizer: new HarmonyMethod(typeof(ShieldBashCompatibility), nameof(BashHitFinalizer)));
       harmony.Patch(push, prefix: new HarmonyMethod(typeof(ShieldBashCompatibility), nameof(BashPushPrefix)));

@@ -53,10 +53,10 @@ namespace ShieldTactics
     }
 
     /// <summary>
-    /// A carried aim floor holds until the new curve exceeds it. In recovery, aim stays at
-    /// releaseAim for the first 30% of the return, then eases to 0.
+    /// A carried aim floor holds until the launch point, where the new curve reaches 1 and takes
+    /// over. In recovery, aim stays at releaseAim for the first 30% of the return, then eases to 0.
     /// </summary>
-    internal float Aim => contactAge < 0 ? Math.Max(chainAim, (float)ThrustMotion.Aim(Phase, hit)) :
+    internal float Aim => contactAge < 0 ? Math.Max(Phase < hit * ThrustMotion.LaunchFraction ? chainAim : 0, (float)ThrustMotion.Aim(Phase, hit)) :
       releaseAim * (float)(1 - ThrustMotion.Smooth((ReturnPhase - 0.3) / 0.7));
 
     internal void Reset(float clipLength, float hitPhase, bool carry = false)

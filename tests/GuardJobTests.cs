@@ -42,5 +42,16 @@ namespace ShieldTactics.Tests
             Assert.False(round.flagSeen);
             Assert.True(round.health < 100f);
         }
+
+        [Fact]
+        public void ThrustChainedMidReach_AimFallsToZeroAtItsEnd()
+        {
+            var clock = new ThrustClock();
+            clock.Reset(0.6f, 0.5f);
+            for (int i = 0; i < 10; i++) clock.Step(0.02f, 1f, false, 0f);
+            clock.Reset(0.6f, 0.5f, carry: true);
+            while (clock.Phase < 1f) clock.Step(0.02f, 1f, false, 0f);
+            Assert.Equal(0f, clock.Aim);
+        }
     }
 }
