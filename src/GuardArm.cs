@@ -110,16 +110,16 @@ internal sealed class GuardArm
         direction = toTarget.sqrMagnitude > 1E-6f ? toTarget.normalized : root.forward;
         float reach = Vector3.Distance(Upper.position, Lower.position) +
             Vector3.Distance(Lower.position, Hand.position);
-        double shoulder, distance, elbow;
+        double wristDistance, elbowAlong, elbowOffset;
         // Target distance is capped at 97.5% of the bone sum, so bones of 0.3 and 0.28 allow at
         // most 0.5655; the outputs are read as wrist distance along direction, elbow projection
         // along it, and elbow offset from that line.
         ThrustMotion.Solve(Vector3.Distance(Upper.position, Lower.position),
             Vector3.Distance(Lower.position, Hand.position), Mathf.Min(toTarget.magnitude, reach * 0.975f),
-            out shoulder, out distance, out elbow);
-        along = (float)distance;
-        bend = (float)elbow;
-        wrist = Upper.position + direction * (float)shoulder;
+            out wristDistance, out elbowAlong, out elbowOffset);
+        along = (float)elbowAlong;
+        bend = (float)elbowOffset;
+        wrist = Upper.position + direction * (float)wristDistance;
         // Pole is the captured elbow's offset perpendicular to the reach line, keeping the bend on
         // its captured side; when that offset vanishes, a fixed root-right-and-down mix is used
         // instead.
@@ -159,12 +159,12 @@ internal sealed class GuardArm
         float reach = (upperBone + lowerBone) * 0.965f;
         float vertical = targetLocal.y - rootShoulder.y;
         // Clamps the target into a sphere of reduced reach around the shoulder, x first, then z
-        // from what remains; with reach 0.5, vertical 0.3 and fore 0.2, lateral reach is 0.4 and
+        // from what remains; with reach 0.5, vertical 0.3 and lateral 0.2, lateral reach is 0.4 and
         // forward reach about 0.346. Height is not clamped.
         float lateralReach = Mathf.Sqrt(Mathf.Max(0f, reach * reach - vertical * vertical));
         targetLocal.x = Mathf.Clamp(targetLocal.x, rootShoulder.x - lateralReach, rootShoulder.x + lateralReach);
-        float fore = targetLocal.x - rootShoulder.x;
-        float forwardReach = Mathf.Sqrt(Mathf.Max(0f, reach * reach - fore * fore - vertical * vertical));
+        float lateral = targetLocal.x - rootShoulder.x;
+        float forwardReach = Mathf.Sqrt(Mathf.Max(0f, reach * reach - lateral * lateral - vertical * vertical));
         targetLocal.z = Mathf.Clamp(targetLocal.z, rootShoulder.z - forwardReach, rootShoulder.z + forwardReach);
         Vector3 localDirection, localPole, localWrist;
         float localAlong, localBend;

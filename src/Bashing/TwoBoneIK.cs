@@ -25,11 +25,11 @@ namespace ShieldTactics.Bashing
             // The distance is held just short of full reach, so a target out of range gives an
             // almost straight arm and the triangle below stays valid.
             float d = Mathf.Clamp((target - a).magnitude, .001f, l1 + l2 - .001f);
-            Vector3 toEnd = (e - a).normalized, toBend = (b - a).normalized, fromEnd = (a - b).normalized, normal2 = (e - b).normalized;
+            Vector3 toEnd = (e - a).normalized, toBend = (b - a).normalized, elbowToShoulder = (a - b).normalized, elbowToEnd = (e - b).normalized;
             Vector3 toTarget = (target - a).sqrMagnitude > 1e-10f ? (target - a).normalized : toEnd;
 
             float a0 = Mathf.Acos(Mathf.Clamp(Vector3.Dot(toEnd, toBend), -1f, 1f));        // omuz: el su an ne kadar uzak
-            float b0 = Mathf.Acos(Mathf.Clamp(Vector3.Dot(fromEnd, normal2), -1f, 1f));     // dirsek: el su an ne kadar acik
+            float b0 = Mathf.Acos(Mathf.Clamp(Vector3.Dot(elbowToShoulder, elbowToEnd), -1f, 1f));     // dirsek: el su an ne kadar acik
             float a1 = Mathf.Acos(Mathf.Clamp(Vector3.Dot(toEnd, toTarget), -1f, 1f));      // omuzun istenen degisimi
             // b1 is the shoulder's inner angle and c0 the elbow's, from the law of cosines on
             // sides l1, l2 and d; with l1 = l2 = d = 0.3, both are 60 degrees.

@@ -224,8 +224,8 @@ namespace ShieldTactics.MobileCover
                 Message(player, L.S("This shield is broken; repair it first.", "Bu kalkan kırık; önce tamir et."));
                 return;
             }
-            float stability;
-            if (!CoverRules.CanPlant(CoverWorld.PlantingStability(item, out stability), stability))
+            float capacity;
+            if (!CoverRules.CanPlant(CoverWorld.PlantingStability(item, out capacity), capacity))
             {
                 Message(player, L.S("The shield needs a moment to recover Stability.", "Kalkanın Stability kazanması için biraz bekle."));
                 return;

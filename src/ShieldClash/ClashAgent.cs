@@ -317,11 +317,11 @@ namespace ShieldTactics.ShieldClash
             // times effective; e.g. a speed setting of 3 with resistance 2.25 gives effective 2
             // and a cap of 4.4.
             wantedVelocity = ClashDrive.Follow(ClashPhysics.Flat(holder.GetVelocity()) + ClashDrive.Orbit(axis, newAxis, distance, dt), ideal, effective);
-            bool native = !ClashPhysics.CanStep(character, holder, wantedVelocity * dt);
-            if (ClashDrive.ObstructionTimedOut(native, dt, ref blockedFor)) { EndServer(true); return false; }
+            bool blocked = !ClashPhysics.CanStep(character, holder, wantedVelocity * dt);
+            if (ClashDrive.ObstructionTimedOut(blocked, dt, ref blockedFor)) { EndServer(true); return false; }
             // A blocked step stops the drive and keeps the old axis, so the turn is retried next
             // frame.
-            if (native) wantedVelocity = driveVelocity = Vector3.zero;
+            if (blocked) wantedVelocity = driveVelocity = Vector3.zero;
             else axis = newAxis;
             // Move input is velocity over effective speed, capped at 1, and the held character
             // turns to face the holder.
@@ -350,12 +350,12 @@ namespace ShieldTactics.ShieldClash
             // Pace slows the push as the held character lags behind its slot in the direction of
             // travel.
             wantedVelocity = move * speed * ClashDrive.Pace(error, move);
-            Vector3 native = wantedVelocity * dt;
+            Vector3 step = wantedVelocity * dt;
             Vector3 orbit = ClashDrive.Orbit(axis, newAxis, distance, dt) * dt;
-            Vector3 guestOffset = native + orbit;
+            Vector3 heldStep = step + orbit;
             // Blocked when either the player's own step or the held character's step (the same
             // move plus the orbit) would collide.
-            bool blocked = !ClashPhysics.CanStep(player, target.character, native) || !ClashPhysics.CanStep(target.character, player, guestOffset);
+            bool blocked = !ClashPhysics.CanStep(player, target.character, step) || !ClashPhysics.CanStep(target.character, player, heldStep);
             if (blocked) { player.SetMoveDir(Vector3.zero); driveVelocity = wantedVelocity = Vector3.zero; }
             else axis = newAxis;
             if (ClashDrive.ObstructionTimedOut(blocked, dt, ref blockedFor)) { EndLocal(false, L.S("Shield Clash: blocked by an obstacle.", "Shield Clash: engel yüzünden bırakıldı.")); return false; }

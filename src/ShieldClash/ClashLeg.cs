@@ -39,13 +39,13 @@ namespace ShieldTactics.ShieldClash
             // forward.
             Vector3 bend = Vector3.ProjectOnPlane(b - a, axis).normalized;
             if (bend.sqrMagnitude < 0.01f) bend = Vector3.ProjectOnPlane(root.forward, axis).normalized;
-            ThrustMotion.Solve(thigh, shin, (target - a).magnitude, out double heel, out double toe, out double elastic);
-            Vector3 bendTarget = a + axis * (float)toe + bend * (float)elastic;
-            Vector3 kneeTarget = a + axis * (float)heel;
+            ThrustMotion.Solve(thigh, shin, (target - a).magnitude, out double footDistance, out double kneeAlong, out double kneeOffset);
+            Vector3 kneeTarget = a + axis * (float)kneeAlong + bend * (float)kneeOffset;
+            Vector3 footTarget = a + axis * (float)footDistance;
             // Upper turns first, which moves Lower and Foot, so the next line reads their updated
             // positions.
-            Upper.rotation = Quaternion.FromToRotation(b - a, bendTarget - a) * Upper.rotation;
-            Lower.rotation = Quaternion.FromToRotation(Foot.position - Lower.position, kneeTarget - Lower.position) * Lower.rotation;
+            Upper.rotation = Quaternion.FromToRotation(b - a, kneeTarget - a) * Upper.rotation;
+            Lower.rotation = Quaternion.FromToRotation(Foot.position - Lower.position, footTarget - Lower.position) * Lower.rotation;
             // The foot takes the requested world rotation last so the leg rotations do not alter
             // it.
             Foot.rotation = rotation;

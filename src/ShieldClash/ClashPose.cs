@@ -116,13 +116,13 @@ namespace ShieldTactics.ShieldClash
             {
                 // Name search ignores case, underscores and spaces, keeps the first three spine
                 // bones in hierarchy order and the last shoulder match.
-                foreach (Transform firstAncestor in current.GetComponentsInChildren<Transform>(true))
+                foreach (Transform entry in current.GetComponentsInChildren<Transform>(true))
                 {
-                    string name = firstAncestor.name.ToLowerInvariant().Replace("_", "").Replace(" ", "");
-                    if (name.Contains("spine") && owned.Count < 3) owned.Add(firstAncestor);
+                    string name = entry.name.ToLowerInvariant().Replace("_", "").Replace(" ", "");
+                    if (name.Contains("spine") && owned.Count < 3) owned.Add(entry);
                     if (name.EndsWith("leftshoulder", StringComparison.Ordinal) ||
                         name == "lclavicle" || name.EndsWith("claviclel", StringComparison.Ordinal))
-                        shoulder = firstAncestor;
+                        shoulder = entry;
                 }
             }
             spine = owned.ToArray();
