@@ -98,7 +98,7 @@ internal sealed class GuardArm
         Vector3 local = root.InverseTransformPoint(Upper.position);
         // Fixed root-space offsets from the shoulder; a shoulder at (0.2, 1.4, 0) yields (0.365,
         // 1.16, 0.12).
-        return new Vector3(local.x + 0.165f, local.y - 0.24f, local.z + 0.12f);
+        return new Vector3(local.x + ThrustMotion.ReadyOutset, local.y - 0.24f, local.z + 0.12f);
     }
 
     private void Geometry(Transform root, Vector3 target, out Vector3 direction, out Vector3 pole,
@@ -232,7 +232,7 @@ internal sealed class GuardArm
             // Residual misalignment is removed by tilting the hand up to 12 degrees about an axis
             // across the forearm; grip is expressed relative to the lower bone and later written
             // to Hand.localRotation.
-            float arc = Mathf.Min(12f, Mathf.Acos(Mathf.Clamp(Vector3.Dot(direction.normalized, aim), -1f, 1f)) *
+            float arc = Mathf.Min(ThrustMotion.WristFlexLimit, Mathf.Acos(Mathf.Clamp(Vector3.Dot(direction.normalized, aim), -1f, 1f)) *
                 Mathf.Rad2Deg);
             Quaternion snap = flickAxis.sqrMagnitude > 0.01f
                 ? Quaternion.AngleAxis(arc, flickAxis) : Quaternion.identity;
@@ -359,7 +359,7 @@ internal sealed class GuardArm
             lower = Quaternion.AngleAxis(Vector3.SignedAngle(twist, targetTwist, axis), axis) * lower;
             direction = lower * wristGrip * shaftInHand;
             Vector3 flick = Vector3.ProjectOnPlane(Vector3.Cross(direction, aim), axis).normalized;
-            float miss = Mathf.Min(12f, Mathf.Acos(Mathf.Clamp(Vector3.Dot(direction.normalized, aim),
+            float miss = Mathf.Min(ThrustMotion.WristFlexLimit, Mathf.Acos(Mathf.Clamp(Vector3.Dot(direction.normalized, aim),
                 -1f, 1f)) * Mathf.Rad2Deg);
             Quaternion snap = flick.sqrMagnitude > 0.01f ? Quaternion.AngleAxis(miss, flick) : Quaternion.identity;
             Quaternion gripSnap = Quaternion.Inverse(lower) * snap * lower * wristGrip;

@@ -495,12 +495,12 @@ namespace ShieldTactics
             // Keep the ready hand near enough to the shield edge that the
             // thrust lane starts clear of the shield.
             readyHand.x = Mathf.Max(readyHand.x,
-                shieldEdge + 0.045f - 0.08f);
+                shieldEdge + SpearLane.Clearance - 0.08f);
             // E.g. shieldEdge 0.50 lifts a ready hand at 0.30 to 0.465 and gives thrustSide 0.545,
             // so the hand opens 0.08 sideways at full opening. shieldEdge is never below 0.32, so
             // thrustSide is never below 0.365.
             sourceSide = readyHand.x;
-            thrustSide = Mathf.Max(sourceSide, shieldEdge + 0.045f);
+            thrustSide = Mathf.Max(sourceSide, shieldEdge + SpearLane.Clearance);
             captured = true;
             return true;
         }
@@ -567,7 +567,7 @@ namespace ShieldTactics
         /// </summary>
         internal float AttackHeight
         {
-            get { return captured ? readyHand.y + 0.03f : 1.3f; }
+            get { return captured ? readyHand.y + ThrustMotion.HandRise : 1.3f; }
         }
 
         /// <summary>
@@ -705,17 +705,17 @@ namespace ShieldTactics
             // The left arm is pinned after the torso frame is restored and before the right
             // shoulder moves.
             left.Pin(root);
-            torsoPose.DriveRight(root, 0.08f * extension);
+            torsoPose.DriveRight(root, ThrustMotion.ShoulderTravel * extension);
             Vector3 target = readyHand;
             // Open the hand sideways past the shield edge as the aim rises.
             float opening = SpearLane.Opening(aim);
             target.x += (thrustSide - sourceSide) * opening;
             // Push the hand forward with the extension and lift it with the aim.
-            target.z += 0.24f * extension;
-            target.y += 0.03f * aim;
+            target.z += ThrustMotion.HandTravel * extension;
+            target.y += ThrustMotion.HandRise * aim;
             // Turn the grip toward the thrust axis, then solve the arm so the
             // weapon socket follows the turned mount.
-            Vector3 bend = Quaternion.AngleAxis(82f * aim, Vector3.right) * Vector3.up;
+            Vector3 bend = Quaternion.AngleAxis(ThrustMotion.PitchDegrees * aim, Vector3.right) * Vector3.up;
             Vector3 thrustAxis = SpearGripGeometry.ThrustAxis(shaftInHand, aim);
             Quaternion turn = SpearGripGeometry.AtSocket(shaftInHand, thrustAxis, mountInHand);
             // Recomputed with this frame's turn, because the solve must place the turned socket

@@ -24,7 +24,7 @@ namespace ShieldTactics
     /// plugin when present, which the Chainloader lookup in Awake relies on.
     /// </summary>
     [BepInPlugin(Id, Name, Version)]
-    [BepInDependency("sysarel.ShieldBash", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(ShieldBashCompatibility.PluginId, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Plugin : BaseUnityPlugin
     {
         /// <summary>
@@ -143,7 +143,7 @@ namespace ShieldTactics
 
             // Runs after all binds, so the bash settings are still written to the config file even
             // when ShieldBash takes over.
-            ShieldBashLoaded = Chainloader.PluginInfos.ContainsKey("sysarel.ShieldBash");
+            ShieldBashLoaded = Chainloader.PluginInfos.ContainsKey(ShieldBashCompatibility.PluginId);
             if (ShieldBashLoaded)
                 Logger.LogWarning("The separate ShieldBash mod is installed: Shield Tactics' own bash is off and ShieldBash handles it. Shield Tactics already includes the bash; you can remove ShieldBash.");
 

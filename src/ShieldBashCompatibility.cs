@@ -96,7 +96,7 @@ namespace ShieldTactics
     {
       if (ClashModule.Reserved(__0)) { __result = true; return false; }
       bool sharedSecondaryKey = (int)bashKey.Value == (int)KeyCode.Mouse1;
-      if (!GuardRules.BypassBashBlock(__1, PreferSpear(__0), sharedSecondaryKey, bashActive?.Invoke() ?? false))
+      if (!GuardRules.BypassBashBlock(__1, PreferSpear(__0), sharedSecondaryKey, IsBashActive))
         return true;
       __result = false;
       return false;

@@ -86,7 +86,7 @@ namespace ShieldTactics.ShieldClash
         {
             partner = null; pushing = character is Player;
             if (!view || !view.IsValid() || !ClashModule.Enabled.Value || view.GetZDO().GetString(ClashKeys.Token, "") == "") return false;
-            GameObject instance = ZNetScene.instance ? ZNetScene.instance.FindInstance(view.GetZDO().GetZDOID("Garravia.ShieldTactics.clash.partner")) : null;
+            GameObject instance = ZNetScene.instance ? ZNetScene.instance.FindInstance(view.GetZDO().GetZDOID(ClashKeys.Partner)) : null;
             partner = instance ? instance.GetComponent<Character>() : null;
             return partner && !character.IsDead() && !partner.IsDead();
         }
@@ -98,12 +98,12 @@ namespace ShieldTactics.ShieldClash
             // that get disabled.
             if (!GetComponent<ClashPose>()) gameObject.AddComponent<ClashPose>();
             if (!view || !view.IsValid()) { enabled = false; return; }
-            view.Register<ZDOID, string>("ST_ClashStart", RPC_Start);
-            view.Register<ZDOID, string, bool, Vector3>("ST_ClashReply", RPC_Reply);
-            view.Register<string, Vector3>("ST_ClashPulse", RPC_Pulse);
+            view.Register<ZDOID, string>(ClashKeys.Start, RPC_Start);
+            view.Register<ZDOID, string, bool, Vector3>(ClashKeys.Reply, RPC_Reply);
+            view.Register<string, Vector3>(ClashKeys.Pulse, RPC_Pulse);
             // registered is set only after all four handlers exist; OnDestroy and the start path
             // in InputTick both check it.
-            view.Register<string>("ST_ClashEnd", RPC_End); registered = true;
+            view.Register<string>(ClashKeys.End, RPC_End); registered = true;
         }
 
         void OnDestroy() { if (!registered) return; if (character is Player) EndLocal(false, null); else EndServer(true); }
@@ -144,7 +144,7 @@ namespace ShieldTactics.ShieldClash
                     // When the normalized look direction fails ValidAxis, for example when it is
                     // zero, the last confirmed axis is sent instead.
                     Vector3 wanted = currentAxis.normalized;
-                    target.view.InvokeRPC("ST_ClashPulse", token, ClashDrive.ValidAxis(wanted) ? wanted : axis);
+                    target.view.InvokeRPC(ClashKeys.Pulse, token, ClashDrive.ValidAxis(wanted) ? wanted : axis);
                 }
                 return;
             }
@@ -166,7 +166,7 @@ namespace ShieldTactics.ShieldClash
             // Token is 32 hex digits in "N" format, which is what RPC_Start parses; active stays
             // false until a reply arrives.
             token = Guid.NewGuid().ToString("N"); active = false; requestedAt = Time.time;
-            target.view.InvokeRPC("ST_ClashStart", character.GetZDOID(), token);
+            target.view.InvokeRPC(ClashKeys.Start, character.GetZDOID(), token);
         }
 
         void RPC_Start(long sender, ZDOID playerId, string session)
@@ -197,7 +197,7 @@ namespace ShieldTactics.ShieldClash
             }
             // The reply goes only to the requesting peer; the offset is axis times distance, or
             // zero on refusal.
-            sourceView.InvokeRPC(sender, "ST_ClashReply", character.GetZDOID(), session, accepted, accepted ? axis * distance : Vector3.zero);
+            sourceView.InvokeRPC(sender, ClashKeys.Reply, character.GetZDOID(), session, accepted, accepted ? axis * distance : Vector3.zero);
         }
 
         void RPC_Reply(long sender, ZDOID targetId, string session, bool accepted, Vector3 offset)
@@ -240,7 +240,7 @@ namespace ShieldTactics.ShieldClash
         {
             // The partner id and token are written to the ZDO so that PosePair and the other side
             // can check the pair.
-            view.GetZDO().Set("Garravia.ShieldTactics.clash.partner", partner); view.GetZDO().Set(ClashKeys.Token, session ?? "");
+            view.GetZDO().Set(ClashKeys.Partner, partner); view.GetZDO().Set(ClashKeys.Token, session ?? "");
             if (string.IsNullOrEmpty(session)) view.GetZDO().Set(ClashKeys.Effort, 0f);
         }
 
@@ -252,7 +252,7 @@ namespace ShieldTactics.ShieldClash
             // The 0.35 s cooldown blocks a new start through canStart in InputTick.
             target = null; token = null; active = false; driving = false; cooldown = Time.time + 0.35f;
             if (view && view.IsValid() && view.IsOwner()) Mark(ZDOID.None, "");
-            if (oldTarget && oldTarget.view && oldTarget.view.IsValid() && !string.IsNullOrEmpty(oldToken)) oldTarget.view.InvokeRPC("ST_ClashEnd", oldToken);
+            if (oldTarget && oldTarget.view && oldTarget.view.IsValid() && !string.IsNullOrEmpty(oldToken)) oldTarget.view.InvokeRPC(ClashKeys.End, oldToken);
             Player player = character as Player;
             if (player != null && view && view.IsValid() && view.IsOwner())
             {
@@ -276,7 +276,7 @@ namespace ShieldTactics.ShieldClash
             {
                 ZNetView holderView = GuardCombat.View(oldHolder);
                 // The end message goes only to the peer recorded in the lease.
-                if (holderView && holderView.IsValid()) holderView.InvokeRPC(oldPeer, "ST_ClashEnd", oldToken);
+                if (holderView && holderView.IsValid()) holderView.InvokeRPC(oldPeer, ClashKeys.End, oldToken);
             }
         }
 
