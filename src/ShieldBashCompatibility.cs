@@ -42,17 +42,17 @@ namespace ShieldTactics
       // An absent add-on returns quietly, with nothing patched and bashActive left null.
       if (!Chainloader.PluginInfos.TryGetValue(PluginId, out PluginInfo plugin)) return;
       Type type = plugin.Instance.GetType().Assembly.GetType("ShieldBash.Bash");
-      var canStart = type?.GetMethod("CanStart", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, new[] { typeof(Player) }, null);
-      var blocks = type?.GetMethod("BlockVanillaAttack", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, new[] { typeof(Humanoid), typeof(bool) }, null);
-      var active = type?.GetProperty("Active", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.GetGetMethod(true);
-      bashKey = plugin.Instance.GetType().GetField("BashKey", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.GetValue(null) as BepInEx.Configuration.ConfigEntry<KeyCode>;
+      var canStart = type?.GetMethod("CanStart", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(Player) }, null);
+      var blocks = type?.GetMethod("BlockVanillaAttack", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(Humanoid), typeof(bool) }, null);
+      var active = type?.GetProperty("Active", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetGetMethod(true);
+      bashKey = plugin.Instance.GetType().GetField("BashKey", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null) as BepInEx.Configuration.ConfigEntry<KeyCode>;
       // These checks throw before the first patch is applied.
       if (canStart == null || canStart.ReturnType != typeof(bool) || blocks == null || blocks.ReturnType != typeof(bool) ||
         active == null || bashKey == null)
         throw new InvalidOperationException("ShieldBash API changed; compatibility patch could not be applied.");
 
-      var hit = type.GetMethod("DoHit", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, new[] { typeof(Player) }, null);
-      var push = type.GetMethod("Push", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null,
+      var hit = type.GetMethod("DoHit", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(Player) }, null);
+      var push = type.GetMethod("Push", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null,
         new[] { typeof(Player), typeof(Character), typeof(Vector3) }, null);
       if (hit == null || push == null) throw new InvalidOperationException("ShieldBash cover collision API changed.");
       // CreateDelegate throws unless the getter returns exactly bool.
@@ -82,7 +82,7 @@ namespace ShieldTactics
     private static bool CanStartPrefix(Player __0, ref bool __result)
     {
       if (ClashModule.Reserved(__0)) { __result = false; return false; }
-      if ((int)bashKey.Value != (int)KeyCode.Mouse1 || !PreferSpear(__0)) return true;
+      if (bashKey.Value != KeyCode.Mouse1 || !PreferSpear(__0)) return true;
       __result = false;
       return false;
     }
@@ -95,7 +95,7 @@ namespace ShieldTactics
     private static bool BlockAttackPrefix(Humanoid __0, bool __1, ref bool __result)
     {
       if (ClashModule.Reserved(__0)) { __result = true; return false; }
-      bool sharedSecondaryKey = (int)bashKey.Value == (int)KeyCode.Mouse1;
+      bool sharedSecondaryKey = bashKey.Value == KeyCode.Mouse1;
       if (!GuardRules.BypassBashBlock(__1, PreferSpear(__0), sharedSecondaryKey, IsBashActive))
         return true;
       __result = false;

@@ -33,7 +33,7 @@ namespace ShieldTactics.MobileCover
             int n=Outline.Length; vertices=new Vector3[n*2];
             for(int i=0;i<n;i++){vertices[i]=Outline[i]-Normal*(Depth*.5f);vertices[i+n]=Outline[i]+Normal*(Depth*.5f);}
             // Each cap is a fan of n-2 triangles and each of the n sides is two triangles, three
-            // indices apiece; a 7-point outline needs 15+42=57... rather 5*6+7*6=72 indices. At
+            // indices apiece; a 7-point outline needs 2*5*3+7*6=72 indices. At
             // least three outline points are needed for a solid.
             var indices=new int[(n-2)*6+n*6]; int at=0;
             void Face(int a,int b,int c){indices[at++]=a;indices[at++]=b;indices[at++]=c;}

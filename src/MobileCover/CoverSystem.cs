@@ -200,7 +200,7 @@ namespace ShieldTactics.MobileCover
             if (!player || player != Player.m_localPlayer || !GuardCombat.Owner(player)) return;
             if (consumedKey != KeyCode.None && !ZInput.GetKey(consumedKey)) consumedKey = KeyCode.None;
             if (Enabled == null || !Enabled.Value || !TakeInput(player) || !DeployKey.Value.IsDown()) return;
-            var item = GuardCombat.LeftItem.Invoke(player);
+            var item = GuardCombat.LeftItem(player);
             if (!player.IsBlocking() || !IsTower(item)) return;
             consumedFrame = Time.frameCount;
             consumedKey = DeployKey.Value.MainKey;
@@ -323,7 +323,7 @@ namespace ShieldTactics.MobileCover
             var forward = Vector3.ProjectOnPlane(player.GetLookDir(), Vector3.up);
             forward = forward.normalized;
             if (forward.sqrMagnitude < 0.1f) forward = player.transform.forward;
-            var equipment = GuardCombat.Equipment.Invoke(player);
+            var equipment = GuardCombat.Equipment(player);
             CoverShape shape;
             if (!equipment || !CoverShape.TryMeasure(LeftVisual(equipment), forward, out shape)) {
                 reason = L.S("The shield model is not ready yet.", "Kalkanın modeli henüz hazır değil.");

@@ -129,7 +129,7 @@ namespace ShieldTactics.ShieldClash
         internal static void Ensure(Character c)
         {
             // Adds at most one agent per character.
-            if (c && !c.GetComponent<ClashAgent>()) ((Component)c).gameObject.AddComponent<ClashAgent>();
+            if (c && !c.GetComponent<ClashAgent>()) c.gameObject.AddComponent<ClashAgent>();
         }
     }
 }
