@@ -381,7 +381,7 @@ namespace ShieldTactics
         /// </summary>
         private bool MeasureSpear()
         {
-            MeshFilter tip = null;
+            MeshFilter shaft = null;
             float longest = 0f;
             foreach (MeshFilter filter in weapon.GetComponentsInChildren<MeshFilter>())
             {
@@ -394,27 +394,27 @@ namespace ShieldTactics
                 if (extent > longest)
                 {
                     longest = extent;
-                    tip = filter;
+                    shaft = filter;
                 }
             }
-            if (!tip || longest < 0.3f)
+            if (!shaft || longest < 0.3f)
             {
                 return Fail("spear long axis could not be measured");
             }
-            Vector3 local = tip.sharedMesh.bounds.size;
+            Vector3 local = shaft.sharedMesh.bounds.size;
             Vector3 axis = local.x > local.y && local.x > local.z ? Vector3.right
                 : local.y > local.z ? Vector3.up : Vector3.forward;
-            axis = tip.transform.TransformDirection(axis).normalized;
-            Vector3 handAxis = weapon.transform.InverseTransformDirection(axis);
+            axis = shaft.transform.TransformDirection(axis).normalized;
+            Vector3 weaponAxis = weapon.transform.InverseTransformDirection(axis);
             // Known prefabs use their calibrated tip direction; for any other
             // mesh the tip points away from the hand.
-            if (SpearTip.KnownSign(weaponPrefab) != 0 && Mathf.Abs(handAxis.z) > 0.7f)
+            if (SpearTip.KnownSign(weaponPrefab) != 0 && Mathf.Abs(weaponAxis.z) > 0.7f)
             {
                 // Reached only when the measured shaft has more than 0.7 of its unit length along
                 // the weapon's local z.
-                axis = weapon.transform.TransformDirection(SpearTip.CalibratedAxis(weaponPrefab, handAxis));
+                axis = weapon.transform.TransformDirection(SpearTip.CalibratedAxis(weaponPrefab, weaponAxis));
             }
-            else if (Vector3.Dot(axis, tip.transform.TransformPoint(tip.sharedMesh.bounds.center)
+            else if (Vector3.Dot(axis, shaft.transform.TransformPoint(shaft.sharedMesh.bounds.center)
                     - weapon.transform.parent.position) < 0f)
             {
                 // A negative dot product means the mesh centre lies behind the hand socket, the
@@ -474,11 +474,11 @@ namespace ShieldTactics
             {
                 // Turn the mounted spear so its shaft runs along the underhand
                 // wrap axis that the thumb, pinky and palm define.
-                Vector3 palmDirection = right.Hand.InverseTransformDirection(thumb.position - pinky.position);
-                Vector3 wrapAxis = SpearGripGeometry.UnderhandAxis(palmDirection, grip.Palm);
-                Vector3 handWrap = weapon.transform.parent.InverseTransformDirection(
+                Vector3 thumbSide = right.Hand.InverseTransformDirection(thumb.position - pinky.position);
+                Vector3 wrapAxis = SpearGripGeometry.UnderhandAxis(thumbSide, grip.Palm);
+                Vector3 shaftInParent = weapon.transform.parent.InverseTransformDirection(
                     weapon.transform.TransformDirection(shaftInWeapon));
-                Quaternion alignsWithPalm = Quaternion.FromToRotation(handWrap,
+                Quaternion alignsWithPalm = Quaternion.FromToRotation(shaftInParent,
                     weapon.transform.parent.InverseTransformDirection(right.Hand.TransformDirection(wrapAxis)));
                 // alignsWithPalm is expressed in the parent's space, so applying it to both the
                 // local rotation and the local position turns the spear about the parent's origin.
@@ -638,7 +638,7 @@ namespace ShieldTactics
         {
             // The returned edge starts at 0.32 and never falls below it. Each corner is mapped
             // into the player root's space, where x is sideways and z is depth.
-            float front = 0.32f;
+            float edge = 0.32f;
             shieldBack = float.PositiveInfinity;
             shieldFront = float.NegativeInfinity;
             foreach (MeshRenderer renderer in shield.GetComponentsInChildren<MeshRenderer>())
@@ -662,7 +662,7 @@ namespace ShieldTactics
                         (corner & 4) == 0 ? -1f : 1f));
                     Vector3 actor = player.transform.InverseTransformPoint(
                         renderer.transform.TransformPoint(point));
-                    front = Mathf.Max(front, actor.x);
+                    edge = Mathf.Max(edge, actor.x);
                     shieldBack = Mathf.Min(shieldBack, actor.z);
                     shieldFront = Mathf.Max(shieldFront, actor.z);
                 }
@@ -673,7 +673,7 @@ namespace ShieldTactics
                 shieldBack = 0.20f;
                 shieldFront = 0.40f;
             }
-            return front;
+            return edge;
         }
 
         /// <summary>
